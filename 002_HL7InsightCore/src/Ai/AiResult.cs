@@ -1,0 +1,3 @@
+namespace HL7Insight.Core.Ai;
+
+public sealed record AiResult(string Text, bool IsStub);

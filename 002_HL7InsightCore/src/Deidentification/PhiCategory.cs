@@ -1,0 +1,8 @@
+using HL7Insight.Core.Parsing;
+
+namespace HL7Insight.Core.Deidentification;
+
+public enum PhiCategory
+{
+    PatientName, Mrn, Dob, Address, Phone, Email, Ssn, AccountNumber, OtherId
+}

@@ -1,0 +1,10 @@
+namespace HL7Insight.Core.Licensing;
+
+public enum LicenseTier { Free, Trial, Paid }
+
+public enum PaidFeature
+{
+    Compare, Analytics, SpecDiscovery, Documentation, Regression, Resubmit, Diagnosis, Mllp, Deidentify, Anomalies
+}
+
+public enum SeatOwnership { Owned, NotOwned, Unverified }

@@ -1,0 +1,3 @@
+namespace HL7Insight.Core.Mllp;
+
+public enum AckStatus { Accept, Error, Reject, Unknown }

@@ -1,0 +1,11 @@
+using System.IO.Compression;
+using System.Text.Json;
+
+namespace HL7Insight.Core.Resubmission;
+
+public enum FolderOrdering { FileTimestamp, FileName, MshTimestamp }
+
+public interface IMessageSource
+{
+    IAsyncEnumerable<SourcedMessage> ReadAsync(CancellationToken ct);
+}

@@ -1,0 +1,28 @@
+using HL7Insight.Core.Analytics;
+using HL7Insight.Core.Parsing;
+using HL7Insight.Data.Entities;
+
+namespace HL7Insight.Data.Repositories;
+
+public sealed class WorkspaceStatsService
+{
+    private readonly MessageRepository _messageRepository;
+    private readonly StatsRepository _statsRepository;
+    public WorkspaceStatsService(MessageRepository messageRepository, StatsRepository statsRepository)
+    {
+        _messageRepository = messageRepository;
+        _statsRepository = statsRepository;
+    }
+
+    public async Task RecomputeAsync(long workspaceId, CancellationToken ct = default)
+    {
+        var aggregator = new StreamingStatsAggregator(1000, 200, 120);
+        await foreach (var candidate in _messageRepository.StreamCandidatesAsync(
+            workspaceId, new Core.Search.SqlPrefilter(), ct))
+        {
+            var message = Hl7Parser.Parse(candidate.Raw);
+            aggregator.Add(message, KeyFieldExtractor.Extract(message).MessageType);
+        }
+        await _statsRepository.ReplaceForWorkspaceAsync(workspaceId, aggregator.Snapshot(), ct);
+    }
+}
