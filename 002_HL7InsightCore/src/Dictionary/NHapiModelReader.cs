@@ -62,13 +62,13 @@ internal static class NHapiModelReader
                 var maxReps = meta?.MaxRepetitions ?? segment.GetMaxCardinality(i);
 
                 fields.Add(new FieldDef(
-                    Pos: i,
-                    Description: description,
+                    Number: i,
+                    Name: description,
                     DataType: dataType,
-                    Usage: usage,
-                    Repeating: maxReps != 1,
-                    Table: meta?.TableId,
-                    Length: length > 0 ? length : null));
+                    Optionality: usage,
+                    Repeats: maxReps != 1,
+                    TableId: meta?.TableId,
+                    MaxLength: length > 0 ? length : null));
             }
 
             // NHapi's own structure name is preferred; the class name stands in when it is missing.
@@ -116,8 +116,8 @@ internal static class NHapiModelReader
 
             dataTypes[type.Name] = new DataTypeDef(
                 Code: type.Name,
-                Description: type.Name,
-                ComponentNames: componentNames,
+                Name: type.Name,
+                Components: componentNames,
                 ComponentTypes: componentTypes);
         }
 
