@@ -6,5 +6,3 @@ public enum PaidFeature
 {
     Compare, Analytics, SpecDiscovery, Documentation, Regression, Resubmit, Diagnosis, Mllp, Deidentify, Anomalies
 }
-
-public enum SeatOwnership { Owned, NotOwned, Unverified }

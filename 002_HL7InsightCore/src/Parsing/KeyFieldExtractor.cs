@@ -28,13 +28,13 @@ public static class KeyFieldExtractor
 
         return new MessageKeys(
             MessageType: messageType,
-            EventCode: trigger,
+            TriggerEvent: trigger,
             ControlId: Value(10),
-            FacilityName: Value(3, 1),
-            Application: Value(4, 1),
-            Port: Value(5, 1),
-            SendingFacility: Value(6, 1),
-            When: Value(7).Length > 0 && parsedWhen != default ? parsedWhen : null,
-            Version: Value(12, 1));
+            SendingApp: Value(3, 1),
+            SendingFacility: Value(4, 1),
+            ReceivingApp: Value(5, 1),
+            ReceivingFacility: Value(6, 1),
+            Timestamp: Value(7).Length > 0 && parsedWhen != default ? parsedWhen : null,
+            VersionId: Value(12, 1));
     }
 }

@@ -5,10 +5,10 @@ namespace HL7Insight.Core.Resubmission;
 /// <summary>The ordering modes supported by the file / folder message sources.</summary>
 public enum FolderOrdering
 {
-    /// <summary>Order by file name (ordinal ignore-case).</summary>
-    FileName,
     /// <summary>Order by file timestamp, with file name as a tiebreaker.</summary>
     FileTimestamp,
+    /// <summary>Order by file name (ordinal ignore-case).</summary>
+    FileName,
     /// <summary>
     /// Parse each message and order by ascending <c>MSH-7</c> timestamp; messages with no
     /// parseable timestamp sort last, with read order as the tiebreaker.

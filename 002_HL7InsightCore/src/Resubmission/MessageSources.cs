@@ -3,8 +3,6 @@ using System.Text.Json;
 
 namespace HL7Insight.Core.Resubmission;
 
-public enum FolderOrdering { FileTimestamp, FileName, MshTimestamp }
-
 public interface IMessageSource
 {
     IAsyncEnumerable<SourcedMessage> ReadAsync(CancellationToken ct);

@@ -1,9 +1,11 @@
 namespace HL7Insight.Core.Resubmission;
 
-/// <summary>Which of the resubmit actions is currently running.</summary>
+/// <summary>Which of the resubmit actions is currently running. Where the engine is in a connect→send→ack cycle, so the UI can show a live status instead of a silent pause.</summary>
 public enum ResubmitPhase
 {
+    Connecting,
     Sending,
+    Retrying,
     Resending,
     Reinjecting,
     RetryingProblems,

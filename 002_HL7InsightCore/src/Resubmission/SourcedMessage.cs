@@ -3,4 +3,4 @@ namespace HL7Insight.Core.Resubmission;
 /// <summary>
 /// A stamped message.  <c>Sequence</c> is monotonic from 1.
 /// </summary>
-public sealed record SourcedMessage(long Sequence, string RawText, string Origin);
+public sealed record SourcedMessage(long Sequence, string RawText, string Origin, string? RecordedEncoding = null);

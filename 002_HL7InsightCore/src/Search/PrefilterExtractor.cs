@@ -68,7 +68,7 @@ public static class PrefilterExtractor
             return;
         }
 
-        if (cmp.Op != ComparisonOp.Equal) return;
+        if (cmp.Op != ComparisonOp.Equals) return;
 
         if (isMsh)
         {

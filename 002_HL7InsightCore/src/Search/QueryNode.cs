@@ -23,6 +23,8 @@ public sealed record NotNode(QueryNode Child) : QueryNode;
 /// <summary>Raised when a query string is not valid query syntax.</summary>
 public sealed class QuerySyntaxException : FormatException
 {
+    public QuerySyntaxException(string message, int position) : base(message) { Position = position; }
+
     /// <summary>Character offset within the expression where the error was found.</summary>
     public int Position { get; }
 }

@@ -36,8 +36,8 @@ public static class SegmentReferenceRenderer
         var leafDetail = snapshots
             .Where(s => s.MessageType.Length == 0 && s.TotalCount > s.NullCount)
             .Select(s => (p: SpecDiscoveryEngine.PathParts(s.FieldPath), depth: SpecDiscoveryEngine.DepthOf(s.FieldPath), seg: s.FieldPath.Split('-')[0], snap: s))
-            .Where(x => x.depth >= 1 && x.depth <= opt.MaxDepth && x.p.n > 0 && x.seg.Length > 0)
-            .GroupBy(x => (x.seg, x.p.n))
+            .Where(x => x.depth >= 1 && x.depth <= opt.MaxDepth && x.p.f > 0 && x.seg.Length > 0)
+            .GroupBy(x => (x.seg, n: x.p.f))
             .ToDictionary(g => g.Key, g => g.OrderBy(x => x.p.c).ThenBy(x => x.p.s).ToList());
 
         var sb = new StringBuilder();
