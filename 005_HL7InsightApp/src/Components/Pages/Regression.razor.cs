@@ -307,7 +307,7 @@ public class Regression : ComponentBase, IDisposable
         builder.OpenElement(41, "tr");
         builder.OpenElement(42, "td");
         builder.AddAttribute(43, "colspan", "6");
-        builder.AddAttribute(44, "style", "background:var(--mud-palette-background-grey);");
+        builder.AddAttribute(44, "style", "background:var(--mud-palette-background-gray);");
         builder.OpenComponent<MudText>(45);
         builder.AddComponentParameter(46, "Typo", Typo.caption);
         builder.AddComponentParameter(47, "Class", "d-block mb-1");
