@@ -12,6 +12,7 @@ public class MainPage : ContentPage
 	{
 		var view = new BlazorWebView { HostPage = "wwwroot/index.html", StartPath = "/workspaces" };
 		view.RootComponents.Add(new RootComponent { Selector = "#app", ComponentType = typeof(Components.Routes) });
+		view.RootComponents.Add(new RootComponent { Selector = "head::after", ComponentType = typeof(Microsoft.AspNetCore.Components.Web.HeadOutlet) });
 		Content = view;
 	}
 }
