@@ -222,8 +222,10 @@ public static class PdfExporter
                 "bi" => entry.BoldItalic,
                 _ => entry.Regular,
             };
-            var fontsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts");
-            foreach (var candidate in new[] { fileName, entry.Regular, "segoeui.ttf", "arial.ttf" })
+            var fontsFolder = OperatingSystem.IsWindows() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts") : "/usr/share/fonts/truetype/dejavu";
+            // Elsewhere the Debian fonts-dejavu-core/-extra faces stand in; without -extra, italics fall back to regular.
+            var dejaVu = "DejaVuSans" + (entry.Regular is "consola.ttf" or "cour.ttf" ? "Mono" : "") + (style switch { "b" => "-Bold", "i" => "-Oblique", "bi" => "-BoldOblique", _ => "" }) + ".ttf";
+            foreach (var candidate in new[] { fileName, entry.Regular, "segoeui.ttf", "arial.ttf", dejaVu, "DejaVuSans.ttf" })
             {
                 var path = Path.Combine(fontsFolder, candidate);
                 if (File.Exists(path)) return File.ReadAllBytes(path);
