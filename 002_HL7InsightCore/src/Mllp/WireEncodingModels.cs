@@ -9,6 +9,9 @@ public enum InboundEncodingSource
 	Detected
 }
 
+/// <summary>How an inbound payload was read as text, where that encoding came from, and any doubt about it.</summary>
+public sealed record InboundDecoded(string Text, string EncodingId, string? Warning, InboundEncodingSource Source);
+
 /// <summary>Whether the wire encoding is resolved per message or fixed by the policy.</summary>
 public enum WireEncodingMode
 {
