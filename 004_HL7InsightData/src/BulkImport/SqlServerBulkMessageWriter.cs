@@ -56,9 +56,9 @@ public sealed class SqlServerBulkMessageWriter : IBulkMessageWriter
                 m.ReceivingApp,
                 m.ReceivingFacility,
                 (object?)m.MessageTimestamp ?? DBNull.Value,
-                m.SequenceInSource,
-                m.SourceFile,
-                m.RawText);
+                m.Sequence,
+                m.Origin,
+                m.Raw);
         }
 
         await using var connection = new SqlConnection(_connectionString);

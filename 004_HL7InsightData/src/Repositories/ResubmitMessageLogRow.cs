@@ -18,5 +18,5 @@ public sealed record ResubmitMessageLogRow(
     public ResubmitOutcomeKind Outcome => (ResubmitOutcomeKind)Kind;
 
     /// <summary>Whether this message ended delivered + acknowledged.</summary>
-    public bool Delivered => Outcome == ResubmitOutcomeKind.OutboundDelivered;
+    public bool Delivered => Outcome == ResubmitOutcomeKind.Acked;
 }

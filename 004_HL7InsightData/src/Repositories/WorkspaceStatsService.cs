@@ -20,7 +20,7 @@ public sealed class WorkspaceStatsService
         await foreach (var candidate in _messageRepository.StreamCandidatesAsync(
             workspaceId, new Core.Search.SqlPrefilter(), ct))
         {
-            var message = Hl7Parser.Parse(candidate.Raw);
+            var message = Hl7Parser.Parse(candidate.RawText);
             aggregator.Add(message, KeyFieldExtractor.Extract(message).MessageType);
         }
         await _statsRepository.ReplaceForWorkspaceAsync(workspaceId, aggregator.Snapshot(), ct);
