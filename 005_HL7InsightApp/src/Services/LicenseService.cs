@@ -97,12 +97,12 @@ public sealed partial class LicenseService
             // A licence the seat owner isn't entitled to (Commercial Design §1.4) falls away
             // to trial/Community until they self-activate.
             if (_state is { LicenseKey: not null, LicenseValid: true } && !OfflineGraceExpired && !_entitlementNeedsOwnCheck)
-                return LicenseTier.Licensed;
-            return _trial?.IsActive(DateTime.UtcNow) == true ? LicenseTier.Commercial : LicenseTier.Community;
+                return LicenseTier.Paid;
+            return _trial?.IsActive(DateTime.UtcNow) == true ? LicenseTier.Trial : LicenseTier.Free;
         }
     }
 
-    public bool IsUnlocked(PaidFeature feature) => Tier != LicenseTier.Community;
+    public bool IsUnlocked(PaidFeature feature) => Tier != LicenseTier.Free;
 
     public bool FirstRunCompleted => _state.FirstRunCompleted;
     public bool TrialUsed => _trial is not null;
@@ -490,7 +490,7 @@ public sealed partial class LicenseService
         {
             switch (LicenseSeatOwnership.Evaluate(shared.SeatScope, shared.ActivatedByUserId, UserId))
             {
-                case SeatOwnership.AdoptIntoThisDevice:
+                case SeatOwnership.Unverified:
                     // Drop the shared licence from this session's state; the device facts remain.
                     shared.LicenseKey = null;
                     shared.LicenseValid = false;
@@ -499,7 +499,7 @@ public sealed partial class LicenseService
                     shared.LastValidatedUtc = null;
                     shared.ActivatedByUserId = null;
                     break;
-                case SeatOwnership.NotThisUser:
+                case SeatOwnership.NotOwned:
                     // Another user's seat: run trial/Community now, and refuse whatever the server
                     // says about it until this user self-activates (RevalidateAsync).
                     _entitlementNeedsOwnCheck = true;

@@ -115,7 +115,7 @@ public class Anomalies : ComponentBase, IDisposable
         builder.CloseComponent();
 
         builder.OpenComponent<PaidFeatureGate>(6);
-        builder.AddComponentParameter(7, "Feature", PaidFeature.AnomalyDetection);
+        builder.AddComponentParameter(7, "Feature", PaidFeature.Anomalies);
         builder.AddComponentParameter(8, "FeatureName", "Anomaly Detection");
         builder.AddAttribute(9, "ChildContent", (RenderFragment)BuildGatedContent);
         builder.CloseComponent();

@@ -127,7 +127,7 @@ public class Compare : ComponentBase, IDisposable
                 items.CloseComponent();
 
                 items.OpenComponent<MudSelectItem<PairingMode>>(56);
-                items.AddComponentParameter(57, "Value", PairingMode.ByPosition);
+                items.AddComponentParameter(57, "Value", PairingMode.ByIndex);
                 items.AddAttribute(58, "ChildContent", (RenderFragment)(t => t.AddContent(59, "By position (index)")));
                 items.CloseComponent();
             }));
@@ -509,8 +509,8 @@ public class Compare : ComponentBase, IDisposable
 
     private static Color SeverityColor(DiffSeverity severity) => severity switch
     {
-        DiffSeverity.Breaking => Color.Error,
-        DiffSeverity.Attention => Color.Warning,
+        DiffSeverity.Critical => Color.Error,
+        DiffSeverity.Warning => Color.Warning,
         _ => Color.Success,
     };
 }

@@ -346,7 +346,7 @@ public class Workspaces : ComponentBase
     {
         // The name is trimmed, so "  Lab  " is stored as "Lab"; every workspace created here has
         // the Imported kind.
-        var ws = await WorkspaceRepo.CreateAsync(_newName!.Trim(), WorkspaceKind.Imported);
+        var ws = await WorkspaceRepo.CreateAsync(_newName!.Trim(), WorkspaceKind.Import);
         // Clearing the name also disables Create again on the next render.
         _newName = null;
         AppState.SetWorkspace(ws);            // new workspace becomes the one being built into
