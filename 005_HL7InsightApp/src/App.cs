@@ -5,5 +5,5 @@ namespace HL7Insight.App;
 
 public class App : Application
 {
-	protected override Window CreateWindow(IActivationState? activationState) => new(new MainPage()) { Title = "HL7 Insight" };
+	protected override Window CreateWindow(IActivationState? activationState) => new(new MainPage());
 }

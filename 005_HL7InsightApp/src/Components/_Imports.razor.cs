@@ -20,11 +20,11 @@ using HL7Insight.App;
 using HL7Insight.App.Components;
 using HL7Insight.App.Components.Layout;
 using HL7Insight.App.Services;
-using HL7Insight.Core.Hl7.Parser;
+using HL7Insight.Core.Parsing;
 
 namespace HL7Insight.App.Components
 {
-    public class _Imports
+    public partial class _Imports
     {
     }
 }

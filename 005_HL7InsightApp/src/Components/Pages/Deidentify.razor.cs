@@ -83,15 +83,15 @@ public partial class Deidentify : IDisposable
 
     private static string CategoryLabel(PhiCategory category) => category switch
     {
-        PhiCategory.Name => "Patient / person names",
+        PhiCategory.PatientName => "Patient / person names",
         PhiCategory.Mrn => "MRN / patient IDs",
-        PhiCategory.DateOfBirth => "Dates of birth",
+        PhiCategory.Dob => "Dates of birth",
         PhiCategory.Address => "Addresses",
         PhiCategory.Phone => "Phone numbers",
         PhiCategory.Email => "Email addresses",
         PhiCategory.Ssn => "SSNs",
         PhiCategory.AccountNumber => "Account numbers",
-        PhiCategory.OtherIdentifier => "Other identifiers",
+        PhiCategory.OtherId => "Other identifiers",
         _ => category.ToString(),
     };
 

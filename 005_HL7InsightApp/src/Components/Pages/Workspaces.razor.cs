@@ -387,7 +387,7 @@ public class Workspaces : ComponentBase
     async Task ImportFromDatabaseAsync(Workspace ws)
     {
         var edited = await DatabaseSourceDialog.ShowAsync(Dialogs, _dbSource,
-            $"Import into {ws.Name} from a database", actionLabel: "Import");
+            $"Import into {ws.Name} from a database", confirmLabel: "Import");
         if (edited is null) return;                    // canceled
         // The settings are saved to the field and to AppState before importing, so the edited
         // source is kept even if the import then fails.

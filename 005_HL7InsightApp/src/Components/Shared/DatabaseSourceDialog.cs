@@ -121,10 +121,10 @@ public class DatabaseSourceDialog : ComponentBase
                 // Immediate pushes every keystroke into _settings, so CanConfirm and the redacted
                 // preview update while typing rather than when the field loses focus.
                 content.AddComponentParameter(21, "Immediate", true);
-                // Oracle and OracleManaged share the data source label; every other provider that
+                // The two Oracle providers share the data source label; every other provider that
                 // uses a server gets "Server".
                 content.AddComponentParameter(22, "Label",
-                    _settings.Provider is ExternalDbProvider.Oracle or ExternalDbProvider.OracleManaged
+                    _settings.Provider is ExternalDbProvider.OracleOdpNet or ExternalDbProvider.Oracle7OleDb
                         ? "Data source / TNS"
                         : "Server");
                 content.AddComponentParameter(23, "Style", "min-width:240px;");
@@ -186,9 +186,9 @@ public class DatabaseSourceDialog : ComponentBase
                 content.AddComponentParameter(58, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => _settings.IntegratedSecurity = value));
                 content.CloseComponent();
             }
-            // Encrypt is offered only for SqlServer and AzureSql, even though other providers may
+            // Encrypt is offered only for SqlServer, even though other providers may
             // also show the integrated security switch.
-            if (Info.Provider is ExternalDbProvider.SqlServer or ExternalDbProvider.AzureSql)
+            if (Info.Provider is ExternalDbProvider.SqlServer)
             {
                 content.OpenComponent<MudSwitch<bool>>(59);
                 content.AddComponentParameter(60, "Color", Color.Primary);

@@ -56,7 +56,7 @@ namespace HL7Insight.App.Components.Shared {
             } catch (QuerySyntaxException) { return; }
             _ranges = ExpressionLocator.Ranges(_locations);
             _missing = _locations
-                .Where(l => l.Kind == FieldLocationKind.NotPresent)
+                .Where(l => l.Kind == FieldLocationKind.SegmentMissing)
                 .Select(l => l.Path.ToString()).Distinct().ToList();
         }
         private MarkupString Highlighted() {

@@ -65,7 +65,7 @@ public class PageHeader : ComponentBase, IDisposable
         {
             builder.OpenComponent<MudTooltip>(6);
             builder.AddComponentParameter(7, "Text", "How to use " + topic.Title);
-            builder.AddComponentParameter(8, "Placement", Placement.Center);
+            builder.AddComponentParameter(8, "Placement", Placement.Bottom);
             builder.AddComponentParameter(9, "ChildContent", (RenderFragment)(tooltip =>
             {
                 tooltip.OpenComponent<MudIconButton>(10);
