@@ -109,7 +109,7 @@ public static class HelpTopics
             new("Baselines",
                 "A baseline is a named capture of the field statistics of a workspace, over an optional time window (by MSH-7). It can come from any workspace, so a production capture can be the yardstick for a test feed."),
             new("Detect",
-                "Choose a baseline, the workspace to measure and an optional window. For each message type, field and value, the share in the window is compared with the baseline's.",
+                "Choose a baseline, the workspace to measure and an optional window. For each message type, field and value (and for the mix of message types), the share in the window is compared with the baseline's.",
             [
                 new HelpBullet("z", "a two-proportion z-score: how far the share moved, given both sample sizes."),
                 new HelpBullet("Severity", "Info from |z| 3, Warning from 4, Critical from 6; smaller moves are not reported."),

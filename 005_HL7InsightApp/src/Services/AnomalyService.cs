@@ -2,9 +2,10 @@
  * Anomaly detection against saved baselines. A baseline is the field statistics of a workspace
  * over an optional time window (Core's StreamingStatsAggregator, as the workspace statistics are
  * built), saved through BaselineRepository. Detection profiles a workspace's window the same way
- * and, for every message type and field both sides hold, compares each value's share of the
- * populated occurrences with a two-proportion z-score; values whose share moved significantly
- * become findings, saved against the baseline and returned largest shift first.
+ * and, for every message type and field both sides hold (and the all-types MSH-9 mix), compares
+ * each value's share of the populated occurrences with a two-proportion z-score; values whose
+ * share moved significantly become findings, saved against the baseline and returned largest
+ * shift first.
  */
 using HL7Insight.Core.Analytics;
 using HL7Insight.Core.Anomaly;
@@ -49,6 +50,9 @@ public sealed class AnomalyService
         var findings = new List<AnomalyFinding>();
         foreach (var b in baseline)
         {
+            // The all-types rollup ("") would repeat each type's findings; only its MSH-9 rows, where
+            // a shift in the mix of message types shows, are compared.
+            if (b.MessageType.Length == 0 && !b.FieldPath.StartsWith("MSH-9", StringComparison.Ordinal)) continue;
             if (!current.TryGetValue((b.MessageType, b.FieldPath), out var c)) continue;
             long n1 = b.TotalCount - b.NullCount, n2 = c.TotalCount - c.NullCount;
             if (n1 < MinSample || n2 < MinSample) continue;
