@@ -346,7 +346,7 @@ public class Workspaces : ComponentBase
     {
         // The name is trimmed, so "  Lab  " is stored as "Lab"; every workspace created here has
         // the Imported kind.
-        var ws = await WorkspaceRepo.CreateAsync(_newName!.Trim(), WorkspaceKind.Imported);
+        var ws = await WorkspaceRepo.CreateAsync(_newName!.Trim(), WorkspaceKind.Import);
         // Clearing the name also disables Create again on the next render.
         _newName = null;
         AppState.SetWorkspace(ws);            // new workspace becomes the one being built into
@@ -387,7 +387,7 @@ public class Workspaces : ComponentBase
     async Task ImportFromDatabaseAsync(Workspace ws)
     {
         var edited = await DatabaseSourceDialog.ShowAsync(Dialogs, _dbSource,
-            $"Import into {ws.Name} from a database", actionLabel: "Import");
+            $"Import into {ws.Name} from a database", confirmLabel: "Import");
         if (edited is null) return;                    // canceled
         // The settings are saved to the field and to AppState before importing, so the edited
         // source is kept even if the import then fails.
