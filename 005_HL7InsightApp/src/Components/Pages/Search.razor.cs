@@ -376,7 +376,7 @@ public class Search : ComponentBase
         }
         catch (QuerySyntaxException ex)
         {
-            _syntaxError = ex.Message;
+            _syntaxError = $"{ex.Message} at position {ex.Position + 1}: {input.Insert(ex.Position, "▶")}";
         }
         catch (Exception ex)
         {

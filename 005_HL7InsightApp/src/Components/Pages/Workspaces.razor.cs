@@ -403,7 +403,9 @@ public class Workspaces : ComponentBase
     {
         // Only a non-null summary produces the success message; the workspace list and message
         // table are reloaded either way.
-        var summary = await Jobs.RunAsync($"Import into {ws.Name}", work);
+        ImportSummary? summary = null;
+        try { summary = await Jobs.RunAsync($"Import into {ws.Name}", work); }
+        catch (Exception ex) { Snackbar.Add(ex.Message, Severity.Error); }
         if (summary is not null)
         {
             var unit = fromDatabase ? "rows" : "files";
