@@ -1,10 +1,13 @@
 /*
  * Keeps the history of resubmit runs: SaveAsync writes a finished run's header, its problem
- * messages and a log row for each of them, then trims history to the newest retained runs (their
- * log and problem rows go with them). The reads serve the run log page: the summary, a page of
- * log rows (optionally failures only), one problem and one message's sent bytes.
+ * messages and a log row for each of them (a NACKed one with the bytes it went out as), then trims
+ * history to the newest retained runs (their log and problem rows go with them). The reads serve the
+ * run log page: the summary, a page of log rows (optionally failures only), one problem and one
+ * message's sent bytes.
  */
 using System.Text.Json;
+using HL7Insight.Core.Mllp;
+using HL7Insight.Core.Parsing;
 using HL7Insight.Core.Resubmission;
 using HL7Insight.Data.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -58,6 +61,10 @@ public sealed class ResubmitHistoryRepository
         {
             var identity = ResubmitOutcomeDescriber.Describe(p);
             var hash = p.Origin.LastIndexOf('#');
+            // A NACKed message went out and was answered: keep its bytes as MllpClient encoded them.
+            var encoding = p.Kind == ResubmitOutcomeKind.Nacked
+                ? WireEncodingResolver.Resolve(p.RawText, null, WireEncodingPolicy.Auto()).EncodingId ?? Hl7CharacterSets.Utf8
+                : null;
             db.ResubmitProblems.Add(new ResubmitProblem
             {
                 RunId = run.Id, Sequence = p.Sequence, Origin = p.Origin, Kind = (int)p.Kind,
@@ -72,6 +79,7 @@ public sealed class ResubmitHistoryRepository
                 RunId = run.Id, Sequence = p.Sequence, Kind = (int)p.Kind, Origin = p.Origin,
                 MessageType = identity.MessageType ?? "", ControlId = identity.ControlId ?? "",
                 Attempts = p.Attempts, ElapsedMs = (long)p.Elapsed.TotalMilliseconds, AckCode = p.AckCode,
+                Encoding = encoding, SentBytes = encoding is null ? null : Hl7CharacterSets.Encode(p.RawText, encoding),
                 // A workspace source's origin ends in "#<message id>" (WorkspaceMessageSource).
                 SourceMessageId = context.SourceKind == "Workspace" && hash >= 0
                     && long.TryParse(p.Origin[(hash + 1)..], out var id) ? id : null,
