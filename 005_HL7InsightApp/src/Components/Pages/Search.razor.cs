@@ -31,6 +31,7 @@ public class Search : ComponentBase
     private string _expression = "";
     private string? _naturalLanguage;
     private string? _aiNote;
+    private bool _aiIsStub;
     private string? _syntaxError;
     private SearchOutcome? _outcome;
     private List<SearchHit> _hitList = new();
@@ -190,7 +191,7 @@ public class Search : ComponentBase
             b.AddAttribute(67, "ChildContent", (RenderFragment)(c =>
             {
                 c.OpenElement(68, "b");
-                c.AddContent(69, "AI — coming soon:");
+                c.AddContent(69, _aiIsStub ? "AI — coming soon:" : "AI:");
                 c.CloseElement();
                 c.AddContent(70, " ");
                 c.AddContent(71, _aiNote);
@@ -390,6 +391,7 @@ public class Search : ComponentBase
     {
         var result = await Ai.TranslateNaturalLanguageQueryAsync(_naturalLanguage!);
         _aiNote = result.Text;
+        _aiIsStub = result.IsStub;
     }
 
     // ── expanded entire-message rendering ─────────────────────────────────
