@@ -16,13 +16,20 @@ public sealed class WorkspaceStatsService
 
     public async Task RecomputeAsync(long workspaceId, CancellationToken ct = default)
     {
+        var snapshots = await ProfileAsync(workspaceId, new Core.Search.SqlPrefilter(), ct);
+        await _statsRepository.ReplaceForWorkspaceAsync(workspaceId, snapshots, ct);
+    }
+
+    /// <summary>The field statistics of the workspace's messages that pass the prefilter.</summary>
+    public async Task<IReadOnlyList<FieldStatSnapshot>> ProfileAsync(long workspaceId, Core.Search.SqlPrefilter filter, CancellationToken ct = default)
+    {
         var aggregator = new StreamingStatsAggregator(1000, 200, 120);
         await foreach (var candidate in _messageRepository.StreamCandidatesAsync(
-            workspaceId, new Core.Search.SqlPrefilter(), ct))
+            workspaceId, filter, ct))
         {
             var message = Hl7Parser.Parse(candidate.RawText);
             aggregator.Add(message, KeyFieldExtractor.Extract(message).MessageType);
         }
-        await _statsRepository.ReplaceForWorkspaceAsync(workspaceId, aggregator.Snapshot(), ct);
+        return aggregator.Snapshot();
     }
 }

@@ -9,7 +9,6 @@
  */
 using HL7Insight.Core.Analytics;
 using HL7Insight.Core.Anomaly;
-using HL7Insight.Core.Parsing;
 using HL7Insight.Core.Search;
 using HL7Insight.Data.Entities;
 using HL7Insight.Data.Repositories;
@@ -24,12 +23,12 @@ public sealed class AnomalyService
     // |z| thresholds for Info, Warning and Critical.
     private const double InfoZ = 3, WarningZ = 4, CriticalZ = 6;
 
-    private readonly MessageRepository _messages;
+    private readonly WorkspaceStatsService _stats;
     private readonly BaselineRepository _baselines;
 
-    public AnomalyService(MessageRepository messages, BaselineRepository baselines)
+    public AnomalyService(WorkspaceStatsService stats, BaselineRepository baselines)
     {
-        _messages = messages;
+        _stats = stats;
         _baselines = baselines;
     }
 
@@ -86,20 +85,11 @@ public sealed class AnomalyService
 
     /// <summary>Field statistics of a workspace's messages whose MSH-7 falls in the window (either
     /// bound may be open), built as the workspace statistics are.</summary>
-    private async Task<IReadOnlyList<FieldStatSnapshot>> ProfileAsync(
+    private Task<IReadOnlyList<FieldStatSnapshot>> ProfileAsync(
         long workspaceId, DateTime? from, DateTime? to, CancellationToken ct)
-    {
-        var window = new SqlPrefilter
+        => _stats.ProfileAsync(workspaceId, new SqlPrefilter
         {
             TimestampMin = from, TimestampMinInclusive = true,
             TimestampMax = to, TimestampMaxInclusive = true,
-        };
-        var aggregator = new StreamingStatsAggregator(1000, 200, 120);
-        await foreach (var (_, raw) in _messages.StreamCandidatesAsync(workspaceId, window, ct))
-        {
-            var message = Hl7Parser.Parse(raw);
-            aggregator.Add(message, KeyFieldExtractor.Extract(message).MessageType);
-        }
-        return aggregator.Snapshot();
-    }
+        }, ct);
 }
