@@ -50,11 +50,13 @@ public sealed class MllpClient(MllpClientOptions options) : IDisposable
         }
     }
 
+    /// <summary>The encoding a message goes out in: the one WireEncodingResolver picks, else UTF-8.</summary>
+    public static string WireEncodingOf(string message) =>
+        WireEncodingResolver.Resolve(message, null, WireEncodingPolicy.Auto()).EncodingId ?? Hl7CharacterSets.Utf8;
+
     public async Task<MllpResponse> SendAsync(string message, CancellationToken ct)
     {
-        var encoding = WireEncodingResolver.Resolve(message, null, WireEncodingPolicy.Auto()).EncodingId
-            ?? Hl7CharacterSets.Utf8;
-        var bytes = Hl7CharacterSets.Encode(message, encoding);
+        var bytes = Hl7CharacterSets.Encode(message, WireEncodingOf(message));
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(options.ResponseTimeoutMs);
         var sw = Stopwatch.StartNew();

@@ -63,7 +63,7 @@ public sealed class ResubmitHistoryRepository
             var hash = p.Origin.LastIndexOf('#');
             // A NACKed message went out and was answered: keep its bytes as MllpClient encoded them.
             var encoding = p.Kind == ResubmitOutcomeKind.Nacked
-                ? WireEncodingResolver.Resolve(p.RawText, null, WireEncodingPolicy.Auto()).EncodingId ?? Hl7CharacterSets.Utf8
+                ? MllpClient.WireEncodingOf(p.RawText)
                 : null;
             db.ResubmitProblems.Add(new ResubmitProblem
             {
