@@ -182,6 +182,19 @@ public sealed class DataTests : IDisposable
         });
     }
 
+    [Fact]
+    public void Settings_the_provider_refuses_redact_to_no_connection_string()
+    {
+        var settings = new ExternalDbSettings
+        {
+            Provider = ExternalDbProvider.PostgreSqlNative, Server = "db", Database = "hl7",
+            UserId = "u", Password = "secret", ConnectTimeoutSeconds = 15,
+        };
+        Assert.DoesNotContain("secret", settings.Redact());
+        settings.ConnectTimeoutSeconds = 5000;
+        Assert.Equal("", settings.Redact());
+    }
+
     private async Task<ExternalDbSettings> ExternalSourceAsync(string column)
     {
         var file = _path + ".source.db";

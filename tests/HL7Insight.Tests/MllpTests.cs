@@ -37,4 +37,14 @@ public class MllpTests
         var response = (await SendAsync(_ => custom, Message("C9"))).Single();
         Assert.Equal((AckStatus.Error, "C9", "Bad PID"), (response.Ack.Status, response.Ack.ControlId, response.Ack.Text));
     }
+
+    [Fact]
+    public void Listener_on_a_busy_port_is_not_running()
+    {
+        using var first = new MllpServer(0, _ => "");
+        first.Start();
+        using var second = new MllpServer(first.Port, _ => "");
+        Assert.ThrowsAny<System.Net.Sockets.SocketException>(second.Start);
+        Assert.False(second.IsRunning);
+    }
 }

@@ -26,8 +26,9 @@ public sealed class MllpServer(int port, Func<string, string> responder) : IDisp
 
     public void Start()
     {
-        _listener = TcpListener.Create(Port);
-        _listener.Start();
+        var listener = TcpListener.Create(Port);
+        listener.Start();
+        _listener = listener;
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _cts = new CancellationTokenSource();
         Log(MllpLogDirection.Info, "", $"Listening on port {Port}", null);

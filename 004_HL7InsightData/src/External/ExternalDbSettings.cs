@@ -25,10 +25,15 @@ public sealed class ExternalDbSettings
 
     public ExternalDbSettings Clone() => (ExternalDbSettings)MemberwiseClone();
 
-    /// <summary>The connection string these settings build, with the password masked.</summary>
+    /// <summary>
+    /// The connection string these settings build, with the password masked; "" when none can be
+    /// built (a value the provider refuses, such as Npgsql's timeout over 1024 s).
+    /// </summary>
     public string Redact()
     {
-        var text = ExternalDbConnections.BuildConnectionString(this);
+        string text;
+        try { text = ExternalDbConnections.BuildConnectionString(this); }
+        catch { return ""; }
         return Password.Length > 0 ? text.Replace(Password, "***") : text;
     }
 }

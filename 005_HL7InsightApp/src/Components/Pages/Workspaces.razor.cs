@@ -351,6 +351,8 @@ public class Workspaces : ComponentBase
         _newName = null;
         AppState.SetWorkspace(ws);            // new workspace becomes the one being built into
         await RefreshAsync();
+        if (_messageTable is not null)
+            await _messageTable.ReloadServerData();
     }
 
     Task SelectAsync(Workspace ws)

@@ -39,6 +39,12 @@ public class ResubmitMessageDialog : ComponentBase
     [Parameter] public ResubmitProblem? Problem { get; set; }
 
     /// <summary>
+    /// The encoding of the bytes the run sent, when the text is those bytes (SentMessageDialog);
+    /// absent when it is the message as it is in the workspace.
+    /// </summary>
+    [Parameter] public string? SentEncoding { get; set; }
+
+    /// <summary>
     /// The sequence numbers are constant literals so the renderer can match frames across renders.
     /// The blocks that render conditionally keep their own numbers whether or not they are present.
     /// </summary>
@@ -129,7 +135,12 @@ public class ResubmitMessageDialog : ComponentBase
             {
                 // AddMarkupContent inserts raw HTML, which is why the bold tag in the second part
                 // renders as bold rather than as literal text. The note is rendered whether or not
-                // a problem was passed.
+                // a problem was passed; the text of sent bytes says so instead.
+                if (SentEncoding is not null)
+                {
+                    text.AddContent(42, $"The bytes this run sent for the message, in {SentEncoding}.");
+                    return;
+                }
                 text.AddMarkupContent(40,
                     "No sent bytes were recorded for this message — it never reached the connection, or the run " +
                     "predates recording them — so this is the message as it is in the workspace ");
@@ -159,14 +170,16 @@ public class ResubmitMessageDialog : ComponentBase
         long sequence,
         string controlId,
         string messageText,
-        ResubmitProblem? problem)
+        ResubmitProblem? problem,
+        string? sentEncoding = null)
     {
         var parameters = new DialogParameters<ResubmitMessageDialog>
         {
             { x => x.Sequence, sequence },
             { x => x.ControlId, controlId },
             { x => x.MessageText, messageText },
-            { x => x.Problem, problem }
+            { x => x.Problem, problem },
+            { x => x.SentEncoding, sentEncoding }
         };
 
         var dialog = await dialogs.ShowAsync<ResubmitMessageDialog>(
