@@ -48,6 +48,9 @@ public class DeidentifyDocumentationAiTests
         var pairs = engine.Mappings.Select(m => (m.Original, m.Pseudonym)).ToList();
         Assert.Contains(("SMITH^JOHN", "PATIENT_001"), pairs);
         Assert.Contains(("MRN2002", "MRN_002"), pairs);
+
+        var phone = engine.Deidentify("MSH|^~\\&|LAB|GH|EHR|CLINIC|20260601||ADT^A01|M4|P|2.7\rPID|1||||||||||||^PRN^PH^^1^555^8675309^22");
+        Assert.DoesNotContain("8675309", phone);
     }
 
     [Fact]

@@ -297,12 +297,16 @@ public sealed class DeidentificationEngine
 
     private string ScrubPhone(string repetition, Hl7Encoding e, string at)
     {
-        // XTN: component 1 is the phone number; component 4 is the email address.
+        // XTN: component 1 is the phone number, which later versions also split into area code (6),
+        // local number (7) and extension (8), or carry unformatted (12); component 4 is the email address.
         var outRep = repetition;
         var parts = Hl7Value.SplitComponents(repetition, e);
-        if (_enabled.Contains(PhiCategory.Phone) && parts[0].Length > 0 && parts[0] != "\"\"")
+        foreach (var c in new[] { 1, 6, 7, 8, 12 })
         {
-            outRep = Hl7Value.WithComponent(outRep, e, 1, 0, Pseudonym(PhiCategory.Phone, parts[0], at + "-1"));
+            if (_enabled.Contains(PhiCategory.Phone) && c <= parts.Length && parts[c - 1].Length > 0 && parts[c - 1] != "\"\"")
+            {
+                outRep = Hl7Value.WithComponent(outRep, e, c, 0, Pseudonym(PhiCategory.Phone, parts[c - 1], at + "-" + c));
+            }
         }
 
         if (_enabled.Contains(PhiCategory.Email) && parts.Length >= 4 && parts[3].Length > 0)

@@ -20,12 +20,16 @@ public sealed record FieldPath(string SegmentName, int SegmentOccurrence, int Fi
         Match m = Pattern.Match(text);
         if (!m.Success) return false;
 
-        path = new FieldPath(
-            SegmentName: m.Groups["seg"].Value.ToUpperInvariant(),
-            SegmentOccurrence: m.Groups["occ"].Success ? int.Parse(m.Groups["occ"].Value) : 0,
-            Field: int.Parse(m.Groups["field"].Value),
-            Component: m.Groups["comp"].Success ? int.Parse(m.Groups["comp"].Value) : 0,
-            Subcomponent: m.Groups["sub"].Success ? int.Parse(m.Groups["sub"].Value) : 0);
+        try
+        {
+            path = new FieldPath(
+                SegmentName: m.Groups["seg"].Value.ToUpperInvariant(),
+                SegmentOccurrence: m.Groups["occ"].Success ? int.Parse(m.Groups["occ"].Value) : 0,
+                Field: int.Parse(m.Groups["field"].Value),
+                Component: m.Groups["comp"].Success ? int.Parse(m.Groups["comp"].Value) : 0,
+                Subcomponent: m.Groups["sub"].Success ? int.Parse(m.Groups["sub"].Value) : 0);
+        }
+        catch (OverflowException) { return false; } // a number too long for an int is no position
         return path.Field > 0;
     }
 

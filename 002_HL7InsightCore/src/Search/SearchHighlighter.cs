@@ -91,7 +91,7 @@ public static class SearchHighlighter
         var merged = new List<(int Start, int End)>();
         foreach (var r in ranges.OrderBy(r => r.Start))
         {
-            if (merged.Count > 0 && r.Start <= merged[^1].End)
+            if (merged.Count > 0 && r.Start < merged[^1].End)
             {
                 merged[^1] = (merged[^1].Start, Math.Max(merged[^1].End, r.End));
             }

@@ -37,9 +37,10 @@ public static class DataTypeValidators
 
     private static string? CheckNumeric(string value)
     {
-        // Leading signs are trimmed before parsing, so "-12.5" is checked as "12.5" and passes;
+        // One leading sign and a decimal point are allowed, so "-12.5" passes and "1,000" or "--5" don't;
         // invariant culture makes '.' the decimal point on any machine.
-        return decimal.TryParse(value.TrimStart('+', '-'), NumberStyles.Number, CultureInfo.InvariantCulture, out _)
+        return decimal.TryParse(value, NumberStyles.Number & ~(NumberStyles.AllowThousands | NumberStyles.AllowTrailingSign),
+                CultureInfo.InvariantCulture, out _)
             ? null
             : $"'{Truncate(value)}' is not a valid NM (numeric) value.";
     }
