@@ -109,6 +109,7 @@ public partial class Deidentify : IDisposable
         if (source == SourceKind.Workspace && workspace is null) return;
         var enabled = _categories.Where(kv => kv.Value).Select(kv => kv.Key).ToHashSet();
         var extraFields = ParseExtraFields();
+        if (_extraFieldsError is not null) return;
         try
         {
             var result = await Jobs.RunAsync("De-identify", async ct =>
@@ -205,6 +206,7 @@ public partial class Deidentify : IDisposable
         await using var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(sb.ToString()));
         var result = await FileSaver.Default.SaveAsync("phi-mapping.csv", stream);
         if (result.IsSuccessful) Snackbar.Add($"Mapping table saved to {result.FilePath}.", Severity.Success);
+        else if (result.Exception is { } error and not OperationCanceledException) Snackbar.Add("Save failed: " + error.Message, Severity.Error);
     }
 
     private static string CsvEscape(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";

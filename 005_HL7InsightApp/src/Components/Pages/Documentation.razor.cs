@@ -248,6 +248,8 @@ public class Documentation : ComponentBase, IDisposable
                 SafeFileName(ws.Name + "-interface-doc" + extension), ms, CancellationToken.None);
             if (result.IsSuccessful)
                 Snackbar.Add($"Documentation saved to {result.FilePath}.", Severity.Success);
+            else if (result.Exception is { } error and not OperationCanceledException)
+                Snackbar.Add("Export failed: " + error.Message, Severity.Error);
         }
         catch (Exception ex)
         {

@@ -435,6 +435,7 @@ public class Regression : ComponentBase, IDisposable
         var suite = await RegressionRepo.CreateSuiteAsync(_newSuiteName!.Trim());
         _newSuiteName = null;
         _selectedSuiteId = suite.Id;
+        _lastRunResults = null;
         await RefreshAsync();
     }
 
@@ -459,8 +460,11 @@ public class Regression : ComponentBase, IDisposable
         _running = true;
         try
         {
-            _lastRunResults = await Runner.RunSuiteAsync(_selectedSuiteId!.Value);
-            foreach (var r in _lastRunResults.Where(r => r.Error != null))
+            var suiteId = _selectedSuiteId!.Value;
+            var results = await Runner.RunSuiteAsync(suiteId);
+            // Another suite may have been selected while this one ran.
+            if (_selectedSuiteId == suiteId) _lastRunResults = results;
+            foreach (var r in results.Where(r => r.Error != null))
             {
                 Snackbar.Add($"{r.Name}: {r.Error}", Severity.Warning);
             }
@@ -506,6 +510,7 @@ public class Regression : ComponentBase, IDisposable
     private async Task DeleteCaseAsync(long caseId)
     {
         await RegressionRepo.DeleteCaseAsync(caseId);
+        _lastRunResults = _lastRunResults?.Where(r => r.CaseId != caseId).ToList();
         await RefreshAsync();
     }
 }

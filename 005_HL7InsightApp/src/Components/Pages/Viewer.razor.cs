@@ -33,7 +33,7 @@ namespace HL7Insight.App.Components.Pages;
 /// send flow (copy serialized message with CR separators).
 /// </summary>
 [Route("/viewer")]
-public class Viewer : ComponentBase
+public class Viewer : ComponentBase, IDisposable
 {
     /// <summary>
     /// Raw SVG path markup passed as the Icon or StartIcon parameter of MudBlazor components. Each
@@ -540,6 +540,8 @@ public class Viewer : ComponentBase
     // A small JS bridge reads files dropped on the drop zone and hands their
     // text back here.
     private DotNetObjectReference<Viewer>? _selfRef;
+
+    public void Dispose() => _selfRef?.Dispose();
 
     /// <summary>
     /// The bridge is set up on the first render and again on every render with no message loaded.

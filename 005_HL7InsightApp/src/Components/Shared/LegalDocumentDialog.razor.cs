@@ -271,14 +271,14 @@ public class LegalDocumentDialog : ComponentBase
 
     /// <summary>
     /// Strips inline markup the source carries but a sentence should not show:
-    /// **bold** -> text, [label](url) -> "label (url)", `code` -> code.
+    /// **bold** and __bold__ -> text, [label](url) -> "label (url)", `code` -> code.
     /// </summary>
     private static string Inline(string text)
     {
-        // Links are rewritten first, "[label](target)" to "label (target)". After that only "**"
-        // and backticks are removed; single asterisks and underscores stay in the text.
+        // Links are rewritten first, "[label](target)" to "label (target)". After that only "**",
+        // "__" and backticks are removed; single asterisks and underscores stay in the text.
         text = System.Text.RegularExpressions.Regex.Replace(text, @"\[([^\]]+)\]\(([^)]+)\)", "$1 ($2)");
-        return text.Replace("**", "").Replace("`", "");
+        return text.Replace("**", "").Replace("__", "").Replace("`", "");
     }
 
     /// <summary>

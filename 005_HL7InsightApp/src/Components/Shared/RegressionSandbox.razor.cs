@@ -44,8 +44,9 @@ public partial class RegressionSandbox : IDisposable
     private string _caseExpression = null!;
     private bool _running;
     /// <summary>
-    /// Results of the latest run in this session only; cleared on a suite switch, a suite delete or
-    /// a result-clearing edit, so the banner never counts another suite's cases.
+    /// Results of the latest run in this session only; cleared on a suite switch, a suite create or
+    /// delete, or a result-clearing edit, and a deleted case's result is dropped, so the banner
+    /// never counts another suite's cases.
     /// </summary>
     private IReadOnlyList<RegressionCaseResult>? _lastRunResults;
     private long? _expandedCaseId;
@@ -119,6 +120,7 @@ public partial class RegressionSandbox : IDisposable
         RegressionSuite suite = await RegressionRepo.CreateSuiteAsync(_newSuiteName.Trim(), RegressionScope.Local);
         _newSuiteName = null!;
         _selectedSuiteId = suite.Id;
+        _lastRunResults = null;
         await RefreshAsync();
     }
 
@@ -152,10 +154,13 @@ public partial class RegressionSandbox : IDisposable
         {
             // Running a *saved* suite deliberately never touches the message box below: that box
             // is authoring scratch, and what a suite tests is the message stored on each case.
-            _lastRunResults = await Runner.RunSuiteAsync(_selectedSuiteId!.Value);
+            long suiteId = _selectedSuiteId!.Value;
+            IReadOnlyList<RegressionCaseResult> results = await Runner.RunSuiteAsync(suiteId);
+            // Another suite may have been selected while this one ran.
+            if (_selectedSuiteId == suiteId) _lastRunResults = results;
 
             // A case that reports an error is surfaced rather than left to the PASS/FAIL count.
-            foreach (RegressionCaseResult r in _lastRunResults.Where(r => r.Error is not null))
+            foreach (RegressionCaseResult r in results.Where(r => r.Error is not null))
                 Snackbar.Add(r.Name + ": " + r.Error, Severity.Warning);
         }
         finally
@@ -205,6 +210,7 @@ public partial class RegressionSandbox : IDisposable
     private async Task DeleteCaseAsync(long caseId)
     {
         await RegressionRepo.DeleteCaseAsync(caseId);
+        _lastRunResults = _lastRunResults?.Where(r => r.CaseId != caseId).ToList();
         await RefreshAsync();
     }
 }

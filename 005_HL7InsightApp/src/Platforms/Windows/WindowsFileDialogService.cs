@@ -138,6 +138,7 @@ public sealed class WindowsFileDialogService : IFileDialogService
                 items.GetItemAt(i, out var item);
                 paths.Add(PathOf(item));
             }
+            Marshal.ReleaseComObject(items);
             // An empty selection is reported as Cancelled rather than as a pick with no paths.
             return paths.Count > 0 ? PickOutcome.Picked(paths) : PickOutcome.Cancelled;
         }
