@@ -128,7 +128,8 @@ public static class ExternalDbConnections
 
     private static string PostgresOdbc(ExternalDbSettings s) => Join(
         "Driver={PostgreSQL Unicode}",
-        $"Server={s.Server.Trim()}", $"Database={s.Database.Trim()}", $"Uid={s.UserId}", $"Pwd={s.Password}");
+        Pair("Server", s.Server.Trim(), true), Pair("Database", s.Database.Trim(), true),
+        Pair("Uid", s.UserId, true), Pair("Pwd", s.Password, true));
 
     private static string OracleOdp(ExternalDbSettings s)
     {
@@ -141,22 +142,31 @@ public static class ExternalDbConnections
     }
 
     private static string Oracle7(ExternalDbSettings s) => Join(
-        "Provider=MSDAORA", $"Data Source={s.Server.Trim()}",
-        $"User Id={s.UserId}", $"Password={s.Password}");
+        "Provider=MSDAORA", Pair("Data Source", s.Server.Trim()),
+        Pair("User Id", s.UserId), Pair("Password", s.Password));
 
     private static string Access(ExternalDbSettings s)
     {
         var path = s.FilePath.Trim();
         var provider = path.EndsWith(".mdb", StringComparison.OrdinalIgnoreCase)
             ? "Microsoft.Jet.OLEDB.4.0" : "Microsoft.ACE.OLEDB.12.0";
-        var parts = new List<string> { $"Provider={provider}", $"Data Source={path}" };
-        if (s.UserId.Length > 0) parts.Add($"User Id={s.UserId}");
-        if (s.Password.Length > 0) parts.Add($"Jet OLEDB:Database Password={s.Password}");
+        var parts = new List<string> { $"Provider={provider}", Pair("Data Source", path) };
+        if (s.UserId.Length > 0) parts.Add(Pair("User Id", s.UserId));
+        if (s.Password.Length > 0) parts.Add(Pair("Jet OLEDB:Database Password", s.Password));
         return Join(parts.ToArray());
     }
 
+    // Leaves out the parts whose value is empty; a value may itself end in '='.
     private static string Join(params string[] parts) =>
-        string.Join(";", parts.Where(p => !p.EndsWith('=')));
+        string.Join(";", parts.Where(p => p.IndexOf('=') < p.Length - 1));
+
+    // "key=value", the value quoted as the driver's parser reads it back, so a ';' stays inside it.
+    private static string Pair(string key, string value, bool odbc = false)
+    {
+        var builder = new System.Text.StringBuilder();
+        DbConnectionStringBuilder.AppendKeyValuePair(builder, key, value, odbc);
+        return builder.ToString();
+    }
 }
 
 public sealed record ExternalDbProviderInfo(

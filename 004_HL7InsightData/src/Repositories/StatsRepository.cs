@@ -17,6 +17,8 @@ public sealed class StatsRepository
         CancellationToken ct = default)
     {
         await using var db = await _contextFactory.CreateDbContextAsync(ct);
+        // One transaction, so a failed or cancelled save keeps the old statistics whole.
+        await using var transaction = await db.Database.BeginTransactionAsync(ct);
         await db.FieldStatistics.Where(s => s.WorkspaceId == workspaceId).ExecuteDeleteAsync(ct);
         var now = DateTime.UtcNow;
         const int chunk = 2000;
@@ -40,6 +42,7 @@ public sealed class StatsRepository
             await db.SaveChangesAsync(ct);
             db.ChangeTracker.Clear();
         }
+        await transaction.CommitAsync(ct);
     }
 
     public async Task<Dictionary<string, FieldStatSnapshot>> GetForTypeAsync(long workspaceId, string messageType,
