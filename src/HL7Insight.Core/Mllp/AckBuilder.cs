@@ -21,10 +21,10 @@ public static class AckBuilder
         var parsed = Hl7Parser.Parse(inboundRaw);
         var msh = parsed.GetSegment("MSH");
         var enc = parsed.Encoding;
-        var controlId = G(10);
+        var controlId = Field(10);
         var now = DateTime.Now.ToString("yyyyMMddHHmmss");
         var messageType = Hl7Value.Extract(
-            Hl7Value.SplitRepetitions(G(9), enc)[0], enc, 2); // MSH-9.2
+            Hl7Value.SplitRepetitions(Field(9), enc)[0], enc, 2); // MSH-9.2
 
         // MSH field separators from this environment's encoding chars (never hardcoded).
         var mshMessageType = messageType.Length > 0
@@ -34,22 +34,21 @@ public static class AckBuilder
         var msh1 = $"MSH{enc.FieldSeparator}";
         var mshRest = string.Join(enc.FieldSeparator, [
             enc.EncodingCharacters,       // MSH-2 (unchanged)
-            G(5),                         // MSH-3 ack sends out from inbound receiver
-            G(6),                         // MSH-4
-            G(3),                         // MSH-5 inbound sender → now receiving app
-            G(4),                         // MSH-6
+            Field(5),                         // MSH-3 ack sends out from inbound receiver
+            Field(6),                         // MSH-4
+            Field(3),                         // MSH-5 inbound sender → now receiving app
+            Field(4),                         // MSH-6
             now,                          // MSH-7
             "",                           // MSH-8 (none)
             mshMessageType,               // MSH-9
             "ACK" + Guid.NewGuid().ToString("N")[..12], // MSH-10 unique ack control id
-            G(11).Length > 0 ? G(11) : "P",   // MSH-11 processing id
-            G(12).Length > 0 ? G(12) : "2.5.1", // MSH-12 version id
+            Field(11).Length > 0 ? Field(11) : "P",   // MSH-11 processing id
+            Field(12).Length > 0 ? Field(12) : "2.5.1", // MSH-12 version id
         ]);
 
-        var msaFs = enc.FieldSeparator;
-        var msa = string.Join(msaFs, ["MSA", ackCode, controlId, textMessage ?? ""]);
+        var msa = string.Join(enc.FieldSeparator, ["MSA", ackCode, controlId, textMessage ?? ""]);
         return msh1 + mshRest + "\r" + msa;
 
-        string G(int field) => msh?.GetFieldRaw(field) ?? "";
+        string Field(int field) => msh?.GetFieldRaw(field) ?? "";
     }
 }

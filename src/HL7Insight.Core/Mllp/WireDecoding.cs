@@ -55,19 +55,19 @@ public static class WireDecoding
 
     /// <summary>The encoding a reply goes out in: the one received, unless that cannot travel over MLLP.</summary>
     public static string ReplyEncoding(string receivedEncoding) =>
-        Hl7CharacterSets.IsMllpSafe(receivedEncoding) ? receivedEncoding : "utf-8";
+        Hl7CharacterSets.IsMllpSafe(receivedEncoding) ? receivedEncoding : Hl7CharacterSets.Utf8;
 
     static InboundDecoded Detect(byte[] payload)
     {
         try
         {
-            var file = MessageFileEncodings.Decode(payload, Auto);
+            var file = MessageFileEncodings.Decode(payload, MessageFileEncodings.Auto);
             return new InboundDecoded(file.Text, file.EncodingId, null,
                 file.FromByteOrderMark ? InboundEncodingSource.ByteOrderMark : InboundEncodingSource.Detected);
         }
         catch (MessageFileDecodingException ex)
         {
-            return new InboundDecoded(Encoding.UTF8.GetString(payload), "utf-8",
+            return new InboundDecoded(Encoding.UTF8.GetString(payload), Hl7CharacterSets.Utf8,
                 "The bytes could not be read in any expected encoding (" + ex.Message + "); shown as UTF-8.",
                 InboundEncodingSource.Detected);
         }
@@ -83,18 +83,18 @@ public sealed record WireEncodingPolicy(
     string? FixedEncoding = null,
     string? DefaultEncoding = null)
 {
-    /// <summary>Today's behaviour: MSH-18, else the target's default, else unaccented text only.</summary>
+    /// <summary>MSH-18, else the target's default, else unaccented text only.</summary>
     public static WireEncodingPolicy Auto(string? defaultEncoding = null) =>
         new(WireEncodingMode.Auto, null, defaultEncoding);
 
     public static WireEncodingPolicy Fixed(string encoding) => new(WireEncodingMode.Fixed, encoding);
 
     /// <summary>
-    /// The pre-feature behaviour, kept for the replay path only: messages injected into the preview rail
+    /// Fixed UTF-8, kept for the replay path only: messages injected into the preview rail
     /// already carry <c>{UTF8}</c> and have always been transcoded as UTF-8, and a replay must reproduce
     /// the wire it recorded. New Targets default to <see cref="Auto"/>; nothing else should use this.
     /// </summary>
-    public static WireEncodingPolicy LegacyUtf8 { get; } = Fixed("utf-8");
+    public static WireEncodingPolicy LegacyUtf8 { get; } = Fixed(Hl7CharacterSets.Utf8);
 
     /// <summary>The label a Target row shows, and the controls start from.</summary>
     public string Describe() => Mode switch

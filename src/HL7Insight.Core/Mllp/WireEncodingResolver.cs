@@ -15,10 +15,10 @@ public static class WireEncodingResolver
 		var msh18 = Usable(Hl7CharacterSets.FromMsh18(Hl7CharacterSets.Msh18Of(message)));
 		var recorded = Usable(recordedEncoding);
 		var defaultEncoding = Usable(policy.DefaultEncoding);
-		var fixedEncoding = policy.Mode == WireEncodingMode.Fixed ? Usable(policy.FixedEncoding) ?? "utf-8" : null;
+		var fixedEncoding = policy.Mode == WireEncodingMode.Fixed ? Usable(policy.FixedEncoding) ?? Hl7CharacterSets.Utf8 : null;
 
 		if (Hl7CharacterSets.IsPlainAscii(message))
-			return new WireEncodingDecision(fixedEncoding ?? recorded ?? msh18 ?? defaultEncoding ?? "us-ascii", WireEncodingSource.PlainAscii, false);
+			return new WireEncodingDecision(fixedEncoding ?? recorded ?? msh18 ?? defaultEncoding ?? Hl7CharacterSets.Ascii, WireEncodingSource.PlainAscii, false);
 		if (fixedEncoding != null)
 			return new WireEncodingDecision(fixedEncoding, WireEncodingSource.Fixed, false);
 		if (recorded != null)

@@ -23,7 +23,7 @@ public static class ByteCharacterMap
         // MLLP framing is mapped as runs of its own, so the bytes the wire added do not shift the
         // characters between them.
         bool framed = bytes.Length >= 3 && bytes[0] == 0x0B && bytes[^2] == 0x1C && bytes[^1] == 0x0D;
-        int frameTail = framed ? 1 : 0; // skip the leading VT
+        int contentStart = framed ? 1 : 0; // skip the leading VT
         int limit = Math.Min(framed ? bytes.Length - 2 : bytes.Length, covered);
 
         List<ByteRun> map = new(covered);
@@ -31,8 +31,8 @@ public static class ByteCharacterMap
 
         Decoder decoder = Hl7CharacterSets.CreateStrict(Hl7CharacterSets.IsKnown(encodingId) ? encodingId : Hl7CharacterSets.Utf8).GetDecoder();
         char[] buffer = new char[8];
-        int runStart = frameTail;
-        int at = frameTail;
+        int runStart = contentStart;
+        int at = contentStart;
 
         while (at < limit)
         {

@@ -2,7 +2,6 @@ namespace HL7Insight.Core.Parsing;
 
 using System;
 using System.Linq;
-using System.Text;
 
 /// <summary>
 /// Pulls the identifier columns used by Message History rows from a parsed message.

@@ -56,7 +56,7 @@ public sealed class MessageFileDecodingException : Exception
 /// <summary>
 /// Reads a file on disk as the text an engine intended, under an encoding the user chose.
 /// Built on <see cref="Hl7CharacterSets"/>, so the encoding the file is opened with, the one MSH-18
-/// declares, and the one an outbound socket encodes with are the same (HL7Insight#68).
+/// declares, and the one an outbound socket encodes with are the same.
 /// </summary>
 public static class MessageFileEncodings
 {

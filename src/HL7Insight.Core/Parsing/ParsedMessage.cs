@@ -3,7 +3,6 @@ namespace HL7Insight.Core.Parsing;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 /// <summary>
 /// A parsed HL7 message: an ordered list of segments carrying both the raw,

@@ -55,8 +55,8 @@ public sealed class FolderMessageSource : IMessageSource
 
         if (_ordering == FolderOrdering.MshTimestamp)
         {
-            var timestamped = new List<(DateTime Time, long File, string Text, string Origin)>();
-            long file = 0;
+            var timestamped = new List<(DateTime Time, long ReadOrder, string Text, string Origin)>();
+            long readOrder = 0;
             foreach (var path in ordered)
             {
                 ct.ThrowIfCancellationRequested();
@@ -64,11 +64,11 @@ public sealed class FolderMessageSource : IMessageSource
                 foreach (var text in MessageSplitter.Split(content))
                 {
                     var keys = KeyFieldExtractor.Extract(Hl7Parser.Parse(text));
-                    timestamped.Add((keys.Timestamp ?? DateTime.MaxValue, file++, text, Path.GetFileName(path)));
+                    timestamped.Add((keys.Timestamp ?? DateTime.MaxValue, readOrder++, text, Path.GetFileName(path)));
                 }
             }
 
-            foreach (var m in timestamped.OrderBy(m => m.Time).ThenBy(m => m.File))
+            foreach (var m in timestamped.OrderBy(m => m.Time).ThenBy(m => m.ReadOrder))
             {
                 yield return new SourcedMessage(++sequence, m.Text, m.Origin);
             }

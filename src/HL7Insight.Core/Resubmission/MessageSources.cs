@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Text.Json;
-
 namespace HL7Insight.Core.Resubmission;
 
 public interface IMessageSource

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace HL7Insight.Core.Resubmission;
 
 /// <summary>Retry behaviour for failed sends.</summary>

@@ -1,5 +1,3 @@
-using HL7Insight.Core.Parsing;
-
 namespace HL7Insight.Core.Search;
 
 /// <summary>The bounded outcomes of resolving a field currently marked for repeat.</summary>

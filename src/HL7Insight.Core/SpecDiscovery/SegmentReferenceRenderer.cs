@@ -6,7 +6,7 @@ using HL7Insight.Core.Parsing;
 namespace HL7Insight.Core.SpecDiscovery;
 
 /// <summary>
-/// #79 — the per-segment reference: segment codes (Segment/Sequence), HL7 field names, data
+/// The per-segment reference: segment codes (Segment/Sequence), HL7 field names, data
 /// types, descriptions and optionality, with THIS interface's observed frequency alongside.
 /// </summary>
 public static class SegmentReferenceRenderer
@@ -84,7 +84,7 @@ public static class SegmentReferenceRenderer
                         var name = child.depth == 1
                             ? dict.GetComponentName(seg, n, child.p.c) ?? $"Component {child.p.c}"
                             : dict.GetSubcomponentName(seg, n, child.p.c, child.p.s) ?? $"Subcomponent {child.p.s}";
-                        var prefix = child.depth == 1 ? "» " : "»» ";
+                        var prefix = child.depth == 1 ? SpecMarkdownRenderer.Indent1 : SpecMarkdownRenderer.Indent2;
                         sb.AppendLine($"| {prefix}{child.snap.FieldPath} | {Escape(name)} |  |"
                             + $" {Escape(Observation(child.snap, totalMessages, opt))} | — |");
                     }

@@ -76,10 +76,10 @@ public sealed class SpecDiscoveryEngine
         int localRules = 0;
         var fields = new List<FieldSpec>();
 
-        foreach (var s in fieldStats.Select(s => (s, p: PathParts(s.FieldPath)))
+        foreach (var entry in fieldStats.Select(stat => (stat, p: PathParts(stat.FieldPath)))
                      .OrderBy(x => x.p.f).ThenBy(x => x.p.c).ThenBy(x => x.p.s))
         {
-            var populated = s.s.TotalCount - s.s.NullCount;
+            var populated = entry.stat.TotalCount - entry.stat.NullCount;
             if (populated <= 0) continue;
 
             double coverage = Math.Min(1.0, (double)populated / messageCount);
@@ -87,15 +87,15 @@ public sealed class SpecDiscoveryEngine
             // More populated instances than messages ⇒ the field repeats.
             bool repeats = populated > messageCount;
 
-            double coveredByTop = (double)s.s.TopValues.Sum(v => v.Count) / populated;
-            bool isTableCandidate = !s.s.Overflowed
-                                     && s.s.DistinctCount is > 0 and var distinct
+            double coveredByTop = (double)entry.stat.TopValues.Sum(v => v.Count) / populated;
+            bool isTableCandidate = !entry.stat.Overflowed
+                                     && entry.stat.DistinctCount is > 0 and var distinct
                                      && distinct <= _tableCandidateMaxDistinct
                                      && coveredByTop >= _tableCandidateCoverage;
 
             // The standard's stated optionality is looked up per field, so it is only attached
             // at field depth; rules are counted at field depth as well.
-            var parts = s.p;
+            var parts = entry.p;
             int depth = parts.c == 0 ? 0 : (parts.s == 0 ? 1 : 2);
 
             if (depth == 0)
@@ -107,14 +107,14 @@ public sealed class SpecDiscoveryEngine
             }
 
             fields.Add(new FieldSpec(
-                s.s.FieldPath,
+                entry.stat.FieldPath,
                 NameFor(segmentId, parts, depth),
                 coverage,
                 isRequired,
                 repeats,
-                s.s.DistinctCount,
-                s.s.Overflowed,
-                s.s.TopValues,
+                entry.stat.DistinctCount,
+                entry.stat.Overflowed,
+                entry.stat.TopValues,
                 isTableCandidate,
                 depth == 0 ? _dict.GetField(segmentId, parts.f)?.Optionality : null,
                 depth));
