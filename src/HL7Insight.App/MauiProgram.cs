@@ -6,9 +6,7 @@
  * container is built, database initialization and licence revalidation start without being
  * awaited.
  */
-using Microsoft.Extensions.Logging;
 using CommunityToolkit.Maui;
-using CommunityToolkit.Maui.Storage;
 using MudBlazor.Services;
 using HL7Insight.App.Services;
 using HL7Insight.App.Services.Ai;

@@ -196,5 +196,5 @@ public static class HelpTopics
             new("Sender",
                 "Set host, port, TLS and the timeouts, paste a message and press Send; the ACK code and the round trip are shown. The connection log records what went in and out."),
         ],
-        [new("Viewer", "/viewer")]);
+        [ViewerLink]);
 }

@@ -1,7 +1,6 @@
 using System.Text;
 using HL7Insight.Core.Ai;
 using HL7Insight.Core.Analytics;
-using HL7Insight.Core.Dictionary;
 using HL7Insight.Core.Parsing;
 using HL7Insight.Core.SpecDiscovery;
 using HL7Insight.Data.Repositories;
@@ -62,9 +61,8 @@ public sealed class DocumentationService
         if (includeSegmentReference)
         {
             var encoding = await SampleEncodingAsync(workspaceId, ct);
-            var dict = (Hl7Dictionary?)null;
             sb.AppendLine(SegmentReferenceRenderer.Render(snapshots, totalMessages, encoding,
-                new SegmentReferenceOptions(true, 4, 6, 4, maxDepth), dict));
+                new SegmentReferenceOptions(true, 4, 6, 4, maxDepth), null));
         }
         AppendVariations(sb, snapshots, maxDepth);
         AppendPotentialProblems(sb, snapshots, maxDepth);

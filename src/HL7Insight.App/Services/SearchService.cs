@@ -1,4 +1,3 @@
-using HL7Insight.Core.Dictionary;
 using HL7Insight.Core.Parsing;
 using HL7Insight.Core.Search;
 using HL7Insight.Data.Repositories;
@@ -46,7 +45,7 @@ public sealed class SearchService
     public SearchService(HL7Insight.Data.Repositories.MessageRepository messageRepository)
     {
         _messageRepository = messageRepository;
-        _evaluator = new QueryEvaluator((Hl7Dictionary?)null);
+        _evaluator = new QueryEvaluator(null);
     }
 
     /// <summary>

@@ -4,6 +4,7 @@
  * mode is read, so switching modes keeps the other value for when the user switches back.
  */
 using HL7Insight.Core.Mllp;
+using HL7Insight.Core.Parsing;
 
 namespace HL7Insight.App.Services;
 
@@ -43,7 +44,7 @@ public sealed class TargetEncodingSetting
     /// </summary>
     public WireEncodingPolicy ToPolicy()
         => Mode == WireEncodingMode.Fixed
-            ? WireEncodingPolicy.Fixed(FixedEncoding ?? "utf-8")
+            ? WireEncodingPolicy.Fixed(FixedEncoding ?? Hl7CharacterSets.Utf8)
             : WireEncodingPolicy.Auto(DefaultEncoding);
 
     /// <summary>

@@ -4,7 +4,6 @@ using HL7Insight.Core.Ai;
 using HL7Insight.Core.Comparison;
 using HL7Insight.Core.Deidentification;
 using HL7Insight.Core.Diagnosis;
-using HL7Insight.Core.Parsing;
 
 namespace HL7Insight.App.Services.Ai;
 
