@@ -254,7 +254,7 @@ public class Anomalies : ComponentBase, IDisposable
         }
 
         builder.OpenComponent<MudTable<BaselineSummary>>(51);
-        builder.AddComponentParameter(52, "Items", (IEnumerable<BaselineSummary>)_baselines);
+        builder.AddComponentParameter(52, "Items", _baselines);
         builder.AddComponentParameter(53, "Dense", true);
         builder.AddComponentParameter(54, "Hover", true);
         // The second argument is the row index, which is not used here. The empty string leaves
@@ -292,8 +292,8 @@ public class Anomalies : ComponentBase, IDisposable
                     cell.AddContent(8, baseline.WorkspaceName);
                     cell.CloseElement();
                     cell.OpenComponent<MudChip<string>>(9);
-                    cell.AddComponentParameter(10, "Size", (Size?)Size.Small);
-                    cell.AddComponentParameter(11, "Color", (Color?)Color.Primary);
+                    cell.AddComponentParameter(10, "Size", Size.Small);
+                    cell.AddComponentParameter(11, "Color", Color.Primary);
                     cell.AddAttribute(12, "ChildContent", (RenderFragment)(chip => chip.AddContent(13, "current")));
                     cell.CloseComponent();
                     cell.CloseElement();
@@ -371,7 +371,7 @@ public class Anomalies : ComponentBase, IDisposable
             foreach (var baseline in _baselines ?? [])
             {
                 items.OpenComponent<MudSelectItem<long?>>(20);
-                items.AddComponentParameter(21, "Value", (long?)baseline.Id);
+                items.AddComponentParameter(21, "Value", baseline.Id);
                 items.AddAttribute(22, "ChildContent",
                     (RenderFragment)(item => item.AddContent(23, BaselineLabel(baseline, current.Id))));
                 items.CloseComponent();
@@ -472,7 +472,7 @@ public class Anomalies : ComponentBase, IDisposable
 
         builder.OpenComponent<MudTable<AnomalyFinding>>(74);
         // Rows come out in the order the service returned them. No sorting happens here.
-        builder.AddComponentParameter(75, "Items", (IEnumerable<AnomalyFinding>)findings);
+        builder.AddComponentParameter(75, "Items", findings);
         builder.AddComponentParameter(76, "Dense", true);
         builder.AddComponentParameter(77, "Hover", true);
         builder.AddAttribute(78, "HeaderContent", (RenderFragment)(b =>
@@ -491,10 +491,10 @@ public class Anomalies : ComponentBase, IDisposable
             b.AddAttribute(1, "ChildContent", (RenderFragment)(cell =>
             {
                 cell.OpenComponent<MudChip<string>>(2);
-                cell.AddComponentParameter(3, "Size", (Size?)Size.Small);
+                cell.AddComponentParameter(3, "Size", Size.Small);
                 // Critical maps to the error color and Warning to the warning color. Any other
                 // severity gets the default color.
-                cell.AddComponentParameter(4, "Color", (Color?)SeverityColor(finding.Severity));
+                cell.AddComponentParameter(4, "Color", SeverityColor(finding.Severity));
                 // The enum value renders through its ToString, so the chip shows the member name.
                 cell.AddAttribute(5, "ChildContent", (RenderFragment)(chip => chip.AddContent(6, finding.Severity)));
                 cell.CloseComponent();
@@ -546,7 +546,7 @@ public class Anomalies : ComponentBase, IDisposable
         foreach (var ws in _workspaces)
         {
             builder.OpenComponent<MudSelectItem<long?>>(0);
-            builder.AddComponentParameter(1, "Value", (long?)ws.Id);
+            builder.AddComponentParameter(1, "Value", ws.Id);
             builder.AddAttribute(2, "ChildContent", (RenderFragment)(item =>
             {
                 item.AddContent(3, ws.Name);

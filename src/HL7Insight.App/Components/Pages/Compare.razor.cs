@@ -291,14 +291,14 @@ public class Compare : ComponentBase, IDisposable
             b.AddAttribute(165, "ChildContent", (RenderFragment)(items =>
             {
                 items.OpenComponent<MudSelectItem<DifferenceKind?>>(166);
-                items.AddComponentParameter(167, "Value", (DifferenceKind?)null);
+                items.AddComponentParameter(167, "Value", null);
                 items.AddAttribute(168, "ChildContent", (RenderFragment)(t => t.AddContent(169, "(all kinds)")));
                 items.CloseComponent();
 
                 foreach (var kind in result.CountsByKind.Keys.OrderBy(k => k))
                 {
                     items.OpenComponent<MudSelectItem<DifferenceKind?>>(170);
-                    items.AddComponentParameter(171, "Value", (DifferenceKind?)kind);
+                    items.AddComponentParameter(171, "Value", kind);
                     items.AddAttribute(172, "ChildContent", (RenderFragment)(t => t.AddContent(173, kind)));
                     items.CloseComponent();
                 }
@@ -322,7 +322,7 @@ public class Compare : ComponentBase, IDisposable
             }
 
             b.OpenComponent<MudTable<DiffRow>>(181);
-            b.AddComponentParameter(182, "Items", (IEnumerable<DiffRow>)_filteredRows);
+            b.AddComponentParameter(182, "Items", _filteredRows);
             b.AddComponentParameter(183, "Dense", true);
             b.AddComponentParameter(184, "Hover", true);
             b.AddComponentParameter(185, "RowsPerPage", 100);

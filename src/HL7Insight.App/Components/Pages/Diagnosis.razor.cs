@@ -162,7 +162,7 @@ public class Diagnosis : ComponentBase, IDisposable
         b.OpenElement(50, "div");
         b.AddAttribute(51, "class", "d-flex gap-2 align-center mb-3");
         b.OpenComponent<MudChip<string>>(52);
-        b.AddComponentParameter(53, "Color", (Color?)Color.Primary);
+        b.AddComponentParameter(53, "Color", Color.Primary);
         b.AddComponentParameter(54, "Style", Monospace);
         b.AddAttribute(55, "ChildContent", (RenderFragment)(t => t.AddContent(56, outcome.MessageType)));
         b.CloseComponent();
@@ -250,7 +250,7 @@ public class Diagnosis : ComponentBase, IDisposable
         if (outcome.Findings.Count > 0)
         {
             b.OpenComponent<MudTable<DiagnosisFinding>>(100);
-            b.AddComponentParameter(101, "Items", (IEnumerable<DiagnosisFinding>)outcome.Findings);
+            b.AddComponentParameter(101, "Items", outcome.Findings);
             b.AddComponentParameter(102, "Dense", true);
             b.AddComponentParameter(103, "Hover", true);
             b.AddComponentParameter(104, "Class", "mb-3");

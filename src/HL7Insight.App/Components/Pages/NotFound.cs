@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.AspNetCore.Components.Routing;
 using HL7Insight.App.Components.Layout;
 
 namespace HL7Insight.App.Components.Pages;

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -136,7 +135,7 @@ public class Regression : ComponentBase, IDisposable
             foreach (var suite in suites)
             {
                 items.OpenComponent<MudSelectItem<long?>>(7);
-                items.AddComponentParameter(8, "Value", (long?)suite.Id);
+                items.AddComponentParameter(8, "Value", suite.Id);
                 items.AddAttribute(9, "ChildContent", (RenderFragment)(item =>
                 {
                     item.AddContent(10, suite.Name);
@@ -240,15 +239,15 @@ public class Regression : ComponentBase, IDisposable
         if (testCase.LastResult is { } result)
         {
             builder.OpenComponent<MudChip<string>>(2);
-            builder.AddComponentParameter(3, "Size", (Size?)Size.Small);
-            builder.AddComponentParameter(4, "Color", (Color?)(result ? Color.Success : Color.Error));
+            builder.AddComponentParameter(3, "Size", Size.Small);
+            builder.AddComponentParameter(4, "Color", result ? Color.Success : Color.Error);
             builder.AddAttribute(5, "ChildContent", (RenderFragment)(chip => chip.AddContent(6, result ? "PASS" : "FAIL")));
             builder.CloseComponent();
         }
         else
         {
             builder.OpenComponent<MudChip<string>>(7);
-            builder.AddComponentParameter(8, "Size", (Size?)Size.Small);
+            builder.AddComponentParameter(8, "Size", Size.Small);
             builder.AddAttribute(9, "ChildContent", (RenderFragment)(chip => chip.AddMarkupContent(10, "—")));
             builder.CloseComponent();
         }

@@ -2,7 +2,6 @@ using HL7Insight.App.Components.Shared;
 using HL7Insight.App.Help;
 using HL7Insight.Core.Licensing;
 using HL7Insight.Core.Parsing;
-using HL7Insight.Data.Entities;
 using HL7Insight.Data.Repositories;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -69,7 +68,7 @@ public class ResubmitRunLog : ComponentBase
     private void BuildGatedContent(RenderTreeBuilder builder)
     {
         builder.OpenComponent<MudBreadcrumbs>(18);
-        builder.AddComponentParameter(19, "Items", (IReadOnlyList<BreadcrumbItem>)_crumbs);
+        builder.AddComponentParameter(19, "Items", _crumbs);
         builder.AddComponentParameter(20, "Class", "px-0 pb-2");
         builder.CloseComponent();
 
@@ -175,8 +174,8 @@ public class ResubmitRunLog : ComponentBase
         builder.OpenElement(50, "div");
         builder.AddAttribute(51, "class", "d-flex align-center gap-2 flex-wrap");
         builder.OpenComponent<MudChip<string>>(52);
-        builder.AddComponentParameter(53, "Size", (Size?)Size.Small);
-        builder.AddComponentParameter(54, "Color", (Color?)Color.Default);
+        builder.AddComponentParameter(53, "Size", Size.Small);
+        builder.AddComponentParameter(54, "Color", Color.Default);
         builder.AddAttribute(55, "ChildContent", (RenderFragment)(chip =>
         {
             chip.AddContent(56, run.Sent.ToString("N0"));
@@ -184,8 +183,8 @@ public class ResubmitRunLog : ComponentBase
         }));
         builder.CloseComponent();
         builder.OpenComponent<MudChip<string>>(59);
-        builder.AddComponentParameter(60, "Size", (Size?)Size.Small);
-        builder.AddComponentParameter(61, "Color", (Color?)Color.Success);
+        builder.AddComponentParameter(60, "Size", Size.Small);
+        builder.AddComponentParameter(61, "Color", Color.Success);
         builder.AddAttribute(62, "ChildContent", (RenderFragment)(chip =>
         {
             chip.AddContent(63, run.Acked.ToString("N0"));
@@ -195,8 +194,8 @@ public class ResubmitRunLog : ComponentBase
         if (run.Nacked > 0)
         {
             builder.OpenComponent<MudChip<string>>(65);
-            builder.AddComponentParameter(66, "Size", (Size?)Size.Small);
-            builder.AddComponentParameter(67, "Color", (Color?)Color.Warning);
+            builder.AddComponentParameter(66, "Size", Size.Small);
+            builder.AddComponentParameter(67, "Color", Color.Warning);
             builder.AddAttribute(68, "ChildContent", (RenderFragment)(chip =>
             {
                 chip.AddContent(69, run.Nacked.ToString("N0"));
@@ -207,8 +206,8 @@ public class ResubmitRunLog : ComponentBase
         if (run.Failed > 0)
         {
             builder.OpenComponent<MudChip<string>>(71);
-            builder.AddComponentParameter(72, "Size", (Size?)Size.Small);
-            builder.AddComponentParameter(73, "Color", (Color?)Color.Error);
+            builder.AddComponentParameter(72, "Size", Size.Small);
+            builder.AddComponentParameter(73, "Color", Color.Error);
             builder.AddAttribute(74, "ChildContent", (RenderFragment)(chip =>
             {
                 chip.AddContent(75, run.Failed.ToString("N0"));
@@ -350,8 +349,8 @@ public class ResubmitRunLog : ComponentBase
                 return;
             }
             td.OpenComponent<MudChip<string>>(196);
-            td.AddComponentParameter(197, "Size", (Size?)Size.Small);
-            td.AddComponentParameter(198, "Color", (Color?)Color.Error);
+            td.AddComponentParameter(197, "Size", Size.Small);
+            td.AddComponentParameter(198, "Color", Color.Error);
             td.AddAttribute(199, "ChildContent", (RenderFragment)(chip =>
                 chip.AddContent(200, string.IsNullOrEmpty(row.AckCode) ? row.Outcome.ToString() : row.AckCode)));
             td.CloseComponent();
@@ -438,8 +437,7 @@ public class ResubmitRunLog : ComponentBase
             }
         }
 
-        var messageId = row.SourceMessageId;
-        if (messageId is not long id)
+        if (row.SourceMessageId is not long id)
         {
             Snackbar.Add(
                 $"No bytes were recorded for this message — it never reached the connection, or the run " +

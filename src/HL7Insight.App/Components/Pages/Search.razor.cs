@@ -131,7 +131,7 @@ public class Search : ComponentBase
             foreach (var saved in _savedSearches)
             {
                 c.OpenComponent<MudSelectItem<long?>>(28);
-                c.AddComponentParameter(29, "Value", (long?)saved.Id);
+                c.AddComponentParameter(29, "Value", saved.Id);
                 c.AddAttribute(30, "ChildContent", (RenderFragment)(d => d.AddContent(31, saved.Name)));
                 c.CloseComponent();
             }

@@ -414,8 +414,8 @@ public class Viewer : ComponentBase, IDisposable
                     if (segment.IsDirty)
                     {
                         title.OpenComponent<MudChip<string>>(152);
-                        title.AddComponentParameter(153, "Size", (Size?)Size.Small);
-                        title.AddComponentParameter(154, "Color", (Color?)Color.Warning);
+                        title.AddComponentParameter(153, "Size", Size.Small);
+                        title.AddComponentParameter(154, "Color", Color.Warning);
                         title.AddComponentParameter(155, "Class", "ml-2");
                         title.AddAttribute(156, "ChildContent", (RenderFragment)(chip => chip.AddContent(157, "edited")));
                         title.CloseComponent();
@@ -467,8 +467,8 @@ public class Viewer : ComponentBase, IDisposable
 
                 table.OpenElement(179, "td");
                 table.OpenComponent<MudChip<string>>(180);
-                table.AddComponentParameter(181, "Size", (Size?)Size.Small);
-                table.AddComponentParameter(182, "Color", (Color?)SeverityColor(issue.Severity));
+                table.AddComponentParameter(181, "Size", Size.Small);
+                table.AddComponentParameter(182, "Color", SeverityColor(issue.Severity));
                 table.AddAttribute(183, "ChildContent", (RenderFragment)(chip => chip.AddContent(184, issue.Severity)));
                 table.CloseComponent();
                 table.CloseElement();

@@ -11,8 +11,8 @@ namespace HL7Insight.App.Components.Shared {
             string syntaxError = SyntaxError;
             if (syntaxError != null) {
                 __builder.OpenComponent<MudBlazor.MudText>(0);
-                __builder.AddComponentParameter(1, "Typo", (object)MudBlazor.Typo.caption);
-                __builder.AddComponentParameter(2, "Color", (object)MudBlazor.Color.Error);
+                __builder.AddComponentParameter(1, "Typo", MudBlazor.Typo.caption);
+                __builder.AddComponentParameter(2, "Color", MudBlazor.Color.Error);
                 __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 => {
                     __builder2.AddContent(4, "Expression does not parse: ");
                     __builder2.AddContent(5, syntaxError);
@@ -22,8 +22,8 @@ namespace HL7Insight.App.Components.Shared {
             }
             if (_missing.Count > 0) {
                 __builder.OpenComponent<MudBlazor.MudText>(6);
-                __builder.AddComponentParameter(7, "Typo", (object)MudBlazor.Typo.caption);
-                __builder.AddComponentParameter(8, "Class", (object)"d-block mb-1");
+                __builder.AddComponentParameter(7, "Typo", MudBlazor.Typo.caption);
+                __builder.AddComponentParameter(8, "Class", "d-block mb-1");
                 __builder.AddAttribute(9, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder2 => {
                     __builder2.AddMarkupContent(10, "\n            Not present in this message: ");
                     __builder2.OpenElement(11, "strong");
