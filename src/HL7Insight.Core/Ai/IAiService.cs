@@ -4,7 +4,7 @@ using HL7Insight.Core.Diagnosis;
 namespace HL7Insight.Core.Ai;
 
 /// <summary>
-/// Seam for the "AI Diagnosis, Explanation, and Natural Language Query" component. Four concrete capabilities:
+/// Seam for the AI features. Four concrete capabilities:
 /// translate a natural-language question into a search expression, explain a diagnosis, clarify a comparison,
 /// and summarize a spec. <see cref="StubAiService"/> returns deterministic placeholder text so every downstream
 /// feature can be built and demoed without network access or an API key.
@@ -17,7 +17,7 @@ public interface IAiService
     /// <summary>Generate a plain-language explanation and concrete suggested correction for a <see cref="DiagnosisFinding"/>.</summary>
     Task<AiResult> ExplainDiagnosisAsync(IReadOnlyList<DiagnosisFinding> findings, string rawMessage, CancellationToken ct = default);
 
-    /// <summary>Summarize why the differences in a <see cref="ComparisonResult"/> are or aren't clinically significant (Comparison tab integration).</summary>
+    /// <summary>Summarize why the differences in a <see cref="ComparisonResult"/> are or aren't clinically significant.</summary>
     Task<AiResult> ExplainComparisonSignificanceAsync(ComparisonResult result, CancellationToken ct = default);
 
     /// <summary>Produce an executive summary paragraph for a generated Spec Discovery / Documentation markdown.</summary>

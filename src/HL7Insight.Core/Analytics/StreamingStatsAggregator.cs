@@ -7,8 +7,6 @@
  */
 using HL7Insight.Core.Parsing;
 
-namespace HL7Insight.Core.Statistics { }
-
 namespace HL7Insight.Core.Analytics
 {
     public sealed record ValueCount(string Value, long Count);

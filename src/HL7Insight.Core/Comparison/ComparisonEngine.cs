@@ -1,4 +1,3 @@
-using HL7Insight.Core.Dictionary;
 using HL7Insight.Core.Parsing;
 
 namespace HL7Insight.Core.Comparison;
@@ -32,10 +31,10 @@ public sealed class ComparisonEngine
             else
             {
                 diffs.Add(new PairDiff(key, differences));
-                foreach (var dkind in differences)
+                foreach (var difference in differences)
                 {
-                    counts.TryGetValue(dkind.Kind, out var c);
-                    counts[dkind.Kind] = c + 1;
+                    counts.TryGetValue(difference.Kind, out var c);
+                    counts[difference.Kind] = c + 1;
                 }
             }
         }
@@ -68,7 +67,7 @@ public sealed class ComparisonEngine
             return (pairs, unpairedLeft, unpairedRight);
         }
 
-        // ByKey: first right occurrence of a key wins; later duplicates are unpaired.
+        // ByControlId: first right occurrence of a key wins; later duplicates are unpaired.
         var rightMap = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var item in right)
         {
@@ -89,8 +88,8 @@ public sealed class ComparisonEngine
     private List<FieldDifference> CompareMessages(ParsedMessage left, ParsedMessage right)
     {
         var differences = new List<FieldDifference>();
-        var leftGroups = CountOccurrences(left);
-        var rightGroups = CountOccurrences(right);
+        var leftGroups = GroupSegmentsByName(left);
+        var rightGroups = GroupSegmentsByName(right);
 
         foreach (var (name, leftSegs) in leftGroups)
         {
@@ -128,7 +127,7 @@ public sealed class ComparisonEngine
         return differences;
     }
 
-    private static Dictionary<string, List<Segment>> CountOccurrences(ParsedMessage message)
+    private static Dictionary<string, List<Segment>> GroupSegmentsByName(ParsedMessage message)
     {
         var groups = new Dictionary<string, List<Segment>>(StringComparer.Ordinal);
         foreach (var segment in message.Segments)

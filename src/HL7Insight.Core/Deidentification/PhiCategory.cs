@@ -1,5 +1,3 @@
-using HL7Insight.Core.Parsing;
-
 namespace HL7Insight.Core.Deidentification;
 
 public enum PhiCategory

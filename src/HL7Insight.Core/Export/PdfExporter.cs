@@ -75,10 +75,10 @@ public static class PdfExporter
             }
         }
 
-        var gdi = new PdfDocumentRenderer { Document = document };
-        gdi.RenderDocument();
+        var renderer = new PdfDocumentRenderer { Document = document };
+        renderer.RenderDocument();
         using var output = new MemoryStream();
-        gdi.PdfDocument.Save(output, false);
+        renderer.PdfDocument.Save(output, false);
         return output.ToArray();
     }
 
@@ -133,8 +133,8 @@ public static class PdfExporter
         headerRow.Format.Font.Bold = true;
         for (var i = 0; i < columnCount; i++)
         {
-            var cell = headerRow.Cells[i].AddParagraph();
-            AddRuns(cell, i < block.Headers.Count ? block.Headers[i] : System.Array.Empty<InlineRun>(), null);
+            var paragraph = headerRow.Cells[i].AddParagraph();
+            AddRuns(paragraph, i < block.Headers.Count ? block.Headers[i] : System.Array.Empty<InlineRun>(), null);
         }
 
         foreach (var rowData in block.Rows)
@@ -142,8 +142,8 @@ public static class PdfExporter
             var row = table.AddRow();
             for (var i = 0; i < columnCount; i++)
             {
-                var cell = row.Cells[i].AddParagraph();
-                AddRuns(cell, i < rowData.Count ? rowData[i] : System.Array.Empty<InlineRun>(), null);
+                var paragraph = row.Cells[i].AddParagraph();
+                AddRuns(paragraph, i < rowData.Count ? rowData[i] : System.Array.Empty<InlineRun>(), null);
             }
         }
 
