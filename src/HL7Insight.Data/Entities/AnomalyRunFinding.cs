@@ -11,7 +11,7 @@ public class AnomalyRunFinding
 {
     public long   Id              { get; set; }
     /// <summary>
-    /// Which <see cref="StatisticalBaseline"/> was compared against.
+    /// Which <see cref="AnomalyBaseline"/> was compared against.
     /// </summary>
     public long   BaselineId      { get; set; }
     public DateTime RunAt         { get; set; }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace HL7Insight.Data.Entities;
 
 /// <summary>One captured message's result within a <see cref="ResubmitRun"/>.</summary>

@@ -22,8 +22,8 @@ public sealed record BaselineSummary(long Id, long WorkspaceId, string Workspace
 
 public sealed class BaselineRepository
 {
-    private readonly IDbContextFactory<HL7InsightDbContext> _ctx;
-    public BaselineRepository(IDbContextFactory<HL7InsightDbContext> contextFactory) => _ctx = contextFactory;
+    private readonly IDbContextFactory<HL7InsightDbContext> _contextFactory;
+    public BaselineRepository(IDbContextFactory<HL7InsightDbContext> contextFactory) => _contextFactory = contextFactory;
 
     /// <summary>
     /// Web defaults write camelCase names and read case-insensitively; using this one instance for
@@ -33,7 +33,7 @@ public sealed class BaselineRepository
 
     public async Task<List<AnomalyBaseline>> GetAllAsync(long workspaceId, CancellationToken ct = default)
     {
-        await using var db = await _ctx.CreateDbContextAsync(ct);
+        await using var db = await _contextFactory.CreateDbContextAsync(ct);
         return await db.AnomalyBaselines.AsNoTracking()
             .Where(b => b.WorkspaceId == workspaceId)
             .OrderByDescending(b => b.CreatedAt)
@@ -46,7 +46,7 @@ public sealed class BaselineRepository
     /// </summary>
     public async Task<List<BaselineSummary>> GetAllWithWorkspaceAsync(CancellationToken ct = default)
     {
-        await using var db = await _ctx.CreateDbContextAsync(ct);
+        await using var db = await _contextFactory.CreateDbContextAsync(ct);
         var baselines = await db.AnomalyBaselines.AsNoTracking()
             .OrderByDescending(b => b.CreatedAt)
             .ToListAsync(ct);
@@ -65,7 +65,7 @@ public sealed class BaselineRepository
         long workspaceId, string name, DateTime? periodStart, DateTime? periodEnd,
         IReadOnlyList<FieldStatSnapshot> snapshots, CancellationToken ct = default)
     {
-        await using var db = await _ctx.CreateDbContextAsync(ct);
+        await using var db = await _contextFactory.CreateDbContextAsync(ct);
 
         // Stats are attached as child entities, so a single SaveChangesAsync inserts the header
         // and every stat row together; an empty snapshot list yields a baseline with no stats.
@@ -95,7 +95,7 @@ public sealed class BaselineRepository
 
     public async Task<List<FieldStatSnapshot>> GetSnapshotsAsync(long baselineId, CancellationToken ct = default)
     {
-        await using var db = await _ctx.CreateDbContextAsync(ct);
+        await using var db = await _contextFactory.CreateDbContextAsync(ct);
         var rows = await db.AnomalyBaselineStats.AsNoTracking()
             .Where(s => s.BaselineId == baselineId)
             .ToListAsync(ct);
@@ -109,7 +109,7 @@ public sealed class BaselineRepository
 
     public async Task SaveFindingsAsync(long baselineId, IReadOnlyList<AnomalyFinding> findings, CancellationToken ct = default)
     {
-        await using var db = await _ctx.CreateDbContextAsync(ct);
+        await using var db = await _contextFactory.CreateDbContextAsync(ct);
         // One timestamp is captured before the loop, so every finding from this call shares the
         // same RunAt and can be grouped as one run.
         var now = DateTime.UtcNow;
@@ -130,7 +130,7 @@ public sealed class BaselineRepository
 
     public async Task DeleteAsync(long baselineId, CancellationToken ct = default)
     {
-        await using var db = await _ctx.CreateDbContextAsync(ct);
+        await using var db = await _contextFactory.CreateDbContextAsync(ct);
         // ExecuteDeleteAsync runs immediately as a set-based delete that bypasses the change
         // tracker. Findings are removed before the baseline row so none are left pointing at a
         // missing baseline.

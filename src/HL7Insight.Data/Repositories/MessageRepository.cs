@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Data;
 using System.Data.Common;
 using HL7Insight.Core.Search;
 using Microsoft.EntityFrameworkCore;
@@ -66,7 +65,7 @@ public sealed class MessageRepository
     }
 
     /// <summary>
-    /// Streams (id, RawText) for primitive edit candidates. Q1 FTS/MessageType
+    /// Streams (id, RawText) for candidate messages. FTS/MessageType
     /// constraints are applied in SQL; the caller hydrates and runs exact
     /// match validation in memory.
     /// </summary>

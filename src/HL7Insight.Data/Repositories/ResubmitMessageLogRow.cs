@@ -1,7 +1,4 @@
-using Microsoft.EntityFrameworkCore;
-
 using HL7Insight.Core.Resubmission;
-using HL7Insight.Data.Entities;
 
 namespace HL7Insight.Data.Repositories;
 

@@ -1,6 +1,5 @@
 using HL7Insight.Core.Analytics;
 using HL7Insight.Core.Parsing;
-using HL7Insight.Data.Entities;
 
 namespace HL7Insight.Data.Repositories;
 
