@@ -1,4 +1,3 @@
-using HL7Insight.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Design;
 
