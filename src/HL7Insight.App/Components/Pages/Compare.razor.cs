@@ -24,11 +24,9 @@ public class Compare : ComponentBase, IDisposable
 {
     private const int MaxRows = 2000;
 
-    private const string CompareIcon =
-        "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M10 3H5c-1.1 0-2 .9-2 2v14c0 1.1.9 2 2 2h5v2h2V1h-2v2zm0 15H5l5-6v6zm9-15h-5v2h5v13l-5-6v9h5c1.1 0 2-.9 2-2V5c0-1.1-.9-2-2-2z\"/>";
+    private const string CompareIcon = Icons.Material.Filled.Compare;
 
-    private const string SparkleIcon =
-        "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M19 9l1.25-2.75L23 5l-2.75-1.25L19 1l-1.25 2.75L15 5l2.75 1.25L19 9zm-7.5.5L9 4 6.5 9.5 1 12l5.5 2.5L9 20l2.5-5.5L17 12l-5.5-2.5zM19 15l-1.25 2.75L15 19l2.75 1.25L19 23l1.25-2.75L23 19l-2.75-1.25L19 15z\"/>";
+    private const string SparkleIcon = Icons.Material.Filled.AutoAwesome;
 
     private const string ValueCellStyle =
         "font-family:monospace; max-width:260px; overflow:hidden; text-overflow:ellipsis; white-space:nowrap;";

@@ -27,8 +27,8 @@ namespace HL7Insight.App.Components.Pages;
 [Route("/diagnosis")]
 public class Diagnosis : ComponentBase, IDisposable
 {
-    private const string AnalyzeIcon = "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><path d=\"M22,20.59l-4.69-4.69C18.37,14.55,19,12.85,19,11c0-4.42-3.58-8-8-8c-4.08,0-7.44,3.05-7.93,7h2.02C5.57,7.17,8.03,5,11,5 c3.31,0,6,2.69,6,6s-2.69,6-6,6c-2.42,0-4.5-1.44-5.45-3.5H3.4C4.45,16.69,7.46,19,11,19c1.85,0,3.55-0.63,4.9-1.69L20.59,22 L22,20.59z\"/><polygon points=\"8.43,9.69 9.65,15 11.29,15 12.55,11.22 13.5,13.5 15.5,13.5 15.5,12 14.5,12 13.25,9 11.71,9 10.59,12.37 9.35,7 7.7,7 6.45,11 1,11 1,12.5 7.55,12.5\"/></g></g>";
-    private const string WarningIcon = "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><g><path d=\"M12,5.99L19.53,19H4.47L12,5.99 M12,2L1,21h22L12,2L12,2z\"/><polygon points=\"13,16 11,16 11,18 13,18\"/><polygon points=\"13,10 11,10 11,15 13,15\"/></g></g></g>";
+    private const string AnalyzeIcon = Icons.Material.Filled.Troubleshoot;
+    private const string WarningIcon = Icons.Material.Filled.WarningAmber;
     /// <summary>
     /// Inline style shared by the text field, the chip and most table cells, so pasted segments and
     /// field paths line up as in raw message text.

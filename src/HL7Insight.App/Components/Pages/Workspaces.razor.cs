@@ -226,21 +226,21 @@ public class Workspaces : ComponentBase
         // Select is disabled for the workspace that is already active; the import buttons are
         // disabled whenever JobRunner reports a running job at render time.
         AddButton(b, 10, "Select",
-            "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M12 2C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm-2 15-5-5 1.41-1.41L10 14.17l7.59-7.59L19 8l-9 9z\"/>",
+            Icons.Material.Filled.CheckCircle,
             () => SelectAsync(ws), Variant.Filled, Color.Primary, IsActive(ws));
         AddButton(b, 20, "Import folder",
-            "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M20 6h-8l-2-2H4c-1.1 0-1.99.9-1.99 2L2 18c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V8c0-1.1-.9-2-2-2zm0 12H4V8h16v10zM8 13.01l1.41 1.41L11 12.84V17h2v-4.16l1.59 1.59L16 13.01 12.01 9 8 13.01z\"/>",
+            Icons.Material.Filled.DriveFolderUpload,
             () => ImportFolderAsync(ws), Variant.Outlined, disabled: Jobs.IsRunning);
         AddButton(b, 30, "Import files",
-            "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M14 2H6c-1.1 0-1.99.9-1.99 2L4 20c0 1.1.89 2 1.99 2H18c1.1 0 2-.9 2-2V8l-6-6zm4 18H6V4h7v5h5v11zM8 15.01l1.41 1.41L11 14.84V19h2v-4.16l1.59 1.59L16 15.01 12.01 11z\"/>",
+            Icons.Material.Filled.UploadFile,
             () => ImportFilesAsync(ws), Variant.Outlined, disabled: Jobs.IsRunning);
         AddButton(b, 40, "Import from database",
-            "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M2 20h20v-4H2v4zm2-3h2v2H4v-2zM2 4v4h20V4H2zm4 3H4V5h2v2zm-4 7h20v-4H2v4zm2-3h2v2H4v-2z\"/>",
+            Icons.Material.Filled.Storage,
             () => ImportFromDatabaseAsync(ws), Variant.Outlined, disabled: Jobs.IsRunning);
         // Delete takes the error color and extra left margin to set it apart from the import
         // buttons.
         AddButton(b, 50, "Delete",
-            "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M6 19c0 1.1.9 2 2 2h8c1.1 0 2-.9 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z\"/>",
+            Icons.Material.Filled.Delete,
             () => DeleteAsync(ws), color: Color.Error, cssClass: "ml-4");
         b.CloseElement();
     };

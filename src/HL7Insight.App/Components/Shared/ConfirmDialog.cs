@@ -32,8 +32,7 @@ namespace HL7Insight.App.Components.Shared
         /// Passed unchanged as the MudIcon Icon parameter in the title, and tinted with
         /// ConfirmColor so it matches the confirm button.
         /// </summary>
-        private const string WarningIcon =
-            "<g><rect fill=\"none\" height=\"24\" width=\"24\"/></g><g><g><g><path d=\"M12,5.99L19.53,19H4.47L12,5.99 M12,2L1,21h22L12,2L12,2z\"/><polygon points=\"13,16 11,16 11,18 13,18\"/><polygon points=\"13,10 11,10 11,15 13,15\"/></g></g></g>";
+        private const string WarningIcon = Icons.Material.Filled.WarningAmber;
 
         /// <summary>
         /// Supplied by MudBlazor only when the component is hosted by the dialog service. Rendered

@@ -331,10 +331,10 @@ public class DatabaseSourceDialog : ComponentBase
     private void BuildDialogActions(RenderTreeBuilder actions)
     {
         actions.OpenComponent<MudButton>(148);
-        // The start icon switches between two inline SVG path strings depending on _busy.
+        // The start icon switches between two icons depending on _busy.
         actions.AddComponentParameter(149, "StartIcon", _busy
-            ? "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M6 2v6h.01L6 8.01 10 12l-4 4 .01.01H6V22h12v-5.99h-.01L18 16l-4-4 4-3.99-.01-.01H18V2H6zm10 14.5V20H8v-3.5l4-4 4 4zm-4-5l-4-4V4h8v3.5l-4 4z\"/>"
-            : "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M15.9 5c-.17 0-.32.09-.41.23l-.07.15-5.18 11.65c-.16.29-.26.61-.26.96 0 1.11.9 2.01 2.01 2.01.96 0 1.77-.68 1.96-1.59l.01-.03L16.4 5.5c0-.28-.22-.5-.5-.5zM1 9l2 2c2.88-2.88 6.79-4.08 10.53-3.62l1.19-2.68C9.89 3.84 4.74 5.27 1 9zm20 2l2-2c-1.64-1.64-3.55-2.82-5.59-3.57l-.53 2.82c1.5.62 2.9 1.53 4.12 2.75zm-4 4l2-2c-.8-.8-1.7-1.42-2.66-1.89l-.55 2.92c.42.27.83.59 1.21.97zM5 13l2 2c1.13-1.13 2.56-1.79 4.03-2l1.28-2.88c-2.630-.08-5.3.87-7.31 2.88z\"/>".Replace("2.630", "2.63"));
+            ? Icons.Material.Filled.HourglassEmpty
+            : Icons.Material.Filled.NetworkCheck);
         // Disabled during a test, so a second test cannot start while one is running.
         actions.AddComponentParameter(150, "Disabled", _busy);
         actions.AddComponentParameter(151, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, TestAsync));

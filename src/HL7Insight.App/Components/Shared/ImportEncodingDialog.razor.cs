@@ -86,9 +86,9 @@ namespace HL7Insight.App.Components.Shared {
         [CascadingParameter] private MudBlazor.IMudDialogInstance MudDialog { get; set; }
         [Parameter] public string Title { get; set; } = "Import";
         [Parameter] public string Subtitle { get; set; }
-        [Parameter] public string Selected { get; set; } = "auto";
+        [Parameter] public string Selected { get; set; } = MessageFileEncodings.Auto;
 
-        private string _selected = "auto";
+        private string _selected = MessageFileEncodings.Auto;
 
         protected override void OnInitialized() {
             _selected = MessageFileEncodings.Find(Selected).Id;

@@ -1,7 +1,7 @@
 /*
  * Reads a bundled legal document's text once at initialization, turns a small markdown subset into
  * a flat list of typed blocks, and draws those blocks as MudBlazor text components inside a
- * dialog. Render walks the text line by line. Plain lines collect into a pending paragraph, which
+ * dialog. ParseBlocks walks the text line by line. Plain lines collect into a pending paragraph, which
  * is flushed when a blank line or any other kind of block appears. Inline strips link, bold and
  * code markup from each block's text. BuildRenderTree wraps the content in a MudDialog with a
  * title and a Close button, and RenderContent draws either a missing-file warning or the
@@ -46,7 +46,7 @@ public class LegalDocumentDialog : ComponentBase
         // warning instead of content.
         _text = TryRead(Document);
         if (_text is not null)
-            _blocks = Render(_text);
+            _blocks = ParseBlocks(_text);
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ public class LegalDocumentDialog : ComponentBase
     /// A deliberately small markdown subset: the documents here use only
     /// headings, paragraphs, bullet lists, tables, and horizontal rules.
     /// </summary>
-    private static List<Block> Render(string markdown)
+    private static List<Block> ParseBlocks(string markdown)
     {
         // Blocks come out in source order. Consecutive plain lines wait in paragraph until
         // something ends them.

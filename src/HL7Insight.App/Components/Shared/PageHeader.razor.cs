@@ -69,8 +69,7 @@ public class PageHeader : ComponentBase, IDisposable
             builder.AddComponentParameter(9, "ChildContent", (RenderFragment)(tooltip =>
             {
                 tooltip.OpenComponent<MudIconButton>(10);
-                // The icon is passed as raw SVG path markup, not as an icon name.
-                tooltip.AddComponentParameter(11, "Icon", "<path d=\"M0 0h24v24H0V0z\" fill=\"none\"/><path d=\"M11 18h2v-2h-2v2zm1-16C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm0 18c-4.41 0-8-3.59-8-8s3.59-8 8-8 8 3.59 8 8-3.59 8-8 8zm0-14c-2.21 0-4 1.79-4 4h2c0-1.1.9-2 2-2s2 .9 2 2c0 2-3 1.75-3 5h2c0-2.25 3-2.5 3-5 0-2.21-1.79-4-4-4z\"/>");
+                tooltip.AddComponentParameter(11, "Icon", Icons.Material.Outlined.HelpOutline);
                 tooltip.AddComponentParameter(12, "Color", Color.Primary);
                 tooltip.AddComponentParameter(13, "Size", Size.Small);
                 tooltip.AddComponentParameter(14, "Class", "ml-n1");

@@ -138,7 +138,7 @@ public class RegressionWorkspace : ComponentBase, IDisposable
             foreach (RegressionSuite suite in suites)
             {
                 content.OpenComponent<MudSelectItem<long?>>(40);
-                content.AddAttribute(41, "Value", (long?)suite.Id);
+                content.AddAttribute(41, "Value", suite.Id);
                 content.AddAttribute(42, "ChildContent", (RenderFragment)(item => item.AddContent(43, suite.Name)));
                 content.CloseComponent();
             }
@@ -360,7 +360,7 @@ public class RegressionWorkspace : ComponentBase, IDisposable
                 foreach (Workspace workspace in _workspaces ?? [])
                 {
                     items.OpenComponent<MudSelectItem<long?>>(172);
-                    items.AddAttribute(173, "Value", (long?)workspace.Id);
+                    items.AddAttribute(173, "Value", workspace.Id);
                     items.AddAttribute(174, "ChildContent", (RenderFragment)(item =>
                     {
                         item.AddContent(175, workspace.Name);
@@ -496,8 +496,8 @@ public class RegressionWorkspace : ComponentBase, IDisposable
 
                 content.OpenElement(268, "td");
                 content.OpenComponent<MudChip<string>>(269);
-                content.AddAttribute(270, "Size", (Size?)Size.Small);
-                content.AddAttribute(271, "Color", (Color?)(caseTotals.Failed == 0
+                content.AddAttribute(270, "Size", Size.Small);
+                content.AddAttribute(271, "Color", (caseTotals.Failed == 0
                     ? Color.Success
                     : caseTotals.Passed == 0 ? Color.Error : Color.Warning));
                 content.AddAttribute(272, "ChildContent", (RenderFragment)(chip =>
@@ -649,8 +649,8 @@ public class RegressionWorkspace : ComponentBase, IDisposable
             row.AddAttribute(369, "ChildContent", (RenderFragment)(cell =>
             {
                 cell.OpenComponent<MudChip<string>>(370);
-                cell.AddAttribute(371, "Size", (Size?)Size.Small);
-                cell.AddAttribute(372, "Color", (Color?)VerdictColor(context.Verdict));
+                cell.AddAttribute(371, "Size", Size.Small);
+                cell.AddAttribute(372, "Color", VerdictColor(context.Verdict));
                 cell.AddAttribute(373, "ChildContent", (RenderFragment)(chip => chip.AddContent(374, VerdictLabel(context.Verdict))));
                 cell.CloseComponent();
             }));
@@ -727,8 +727,8 @@ public class RegressionWorkspace : ComponentBase, IDisposable
                     row.OpenElement(416, "div");
                     row.AddAttribute(417, "class", "d-flex align-center gap-2 mb-1");
                     row.OpenComponent<MudChip<string>>(418);
-                    row.AddAttribute(419, "Size", (Size?)Size.Small);
-                    row.AddAttribute(420, "Color", (Color?)OutcomeColor(result));
+                    row.AddAttribute(419, "Size", Size.Small);
+                    row.AddAttribute(420, "Color", OutcomeColor(result));
                     row.AddAttribute(421, "ChildContent", (RenderFragment)(chip => chip.AddContent(422, OutcomeLabel(result))));
                     row.CloseComponent();
                     row.OpenElement(424, "span");

@@ -19,8 +19,7 @@ namespace HL7Insight.App.Components.Shared;
 /// </summary>
 public class SegmentEditor : ComponentBase
 {
-    private const string WarningIconSvg =
-        "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M1 21h22L12 2 1 21zm12-3h-2v-2h2v2zm0-4h-2v-4h2v4z\"/>";
+    private const string WarningIconSvg = Icons.Material.Filled.Warning;
 
     [Parameter, EditorRequired] public Segment Segment { get; set; } = null!;
     [Parameter, EditorRequired] public Hl7Encoding Encoding { get; set; } = null!;
