@@ -688,8 +688,8 @@ public class Anomalies : ComponentBase, IDisposable
             // message appears.
             if (baseline != null)
             {
-                var ws = _workspaces.FirstOrDefault(w => w.Id == workspaceId)?.Name;
-                Snackbar.Add($"Baseline '{baseline.Name}' created from {ws}.", Severity.Success);
+                var workspaceName = _workspaces.FirstOrDefault(w => w.Id == workspaceId)?.Name;
+                Snackbar.Add($"Baseline '{baseline.Name}' created from {workspaceName}.", Severity.Success);
                 // The name and dates are cleared after a successful create, but the source
                 // workspace stays selected so another baseline can be captured from it.
                 _newName = null;

@@ -4,7 +4,6 @@ using HL7Insight.App.Components.Shared;
 using HL7Insight.Core.Ai;
 using HL7Insight.Core.Comparison;
 using HL7Insight.Core.Licensing;
-using HL7Insight.Data;
 using HL7Insight.Data.Entities;
 using HL7Insight.Data.Repositories;
 using Microsoft.AspNetCore.Components;
@@ -150,7 +149,7 @@ public class Compare : ComponentBase, IDisposable
         foreach (var ws in _workspaces)
         {
             b.OpenComponent<MudSelectItem<long?>>(seq);
-            b.AddComponentParameter(seq + 1, "Value", (long?)ws.Id);
+            b.AddComponentParameter(seq + 1, "Value", ws.Id);
             b.AddAttribute(seq + 2, "ChildContent", (RenderFragment)(t =>
             {
                 t.AddContent(seq + 3, ws.Name);

@@ -121,9 +121,9 @@ public partial class Deidentify : IDisposable
 
                 void ProcessMessage(string raw)
                 {
-                    var d = engine.Deidentify(raw);
-                    scrubbed.Add(d);
-                    if (preview.Count < PreviewLimit) preview.Add((raw, d));
+                    var deidentified = engine.Deidentify(raw);
+                    scrubbed.Add(deidentified);
+                    if (preview.Count < PreviewLimit) preview.Add((raw, deidentified));
                     if (++count % 500 == 0) Jobs.ReportProgress($"{count:N0} messages de-identified…");
                 }
 
